@@ -9,11 +9,9 @@ using TORTEZA.Reader;
 using TORTEZA.Reader.Reader2;
 using TORTEZA.MessagingHelper;
 using System.Text.RegularExpressions;
-using Chilkat;
 using TORTEZA.MailExaminerCommon;
 using System.Linq;
 using TORTEZA.SysReader2Helper;
-using TORTEZA.SysExceptionHolder;
 #endregion
 
 namespace TORTEZA.MboxEngine

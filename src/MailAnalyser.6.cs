@@ -50,7 +50,7 @@ namespace TORTEZA.MboxEngine
                 
                 // Stored on the instance so the same open handle can be registered under the
                 // mailbox and source keys once the loop ends.
-                this.f_cfileobj = cfileObj;
+                f_cfileobj = cfileObj;
                 // Keep looping until every search worker has finished and the queue is drained.
                 // Checking only the workers would drop mails still queued when the last worker
                 // exits.
@@ -315,9 +315,9 @@ namespace TORTEZA.MboxEngine
                 // The open handle is kept under both the mailbox ID and the source path so later
                 // reads can reuse it. The first registration for a key wins.
                 if (!this.CFileReadobj.ContainsKey(this.m_objMailbox.m_objMailboxID.m_strMailboxID))
-                    this.CFileReadobj.Add(this.m_objMailbox.m_objMailboxID.m_strMailboxID, this.f_cfileobj);
+                    this.CFileReadobj.Add(this.m_objMailbox.m_objMailboxID.m_strMailboxID, f_cfileobj);
                 if (!this.CFileReadobj.ContainsKey(this.m_objHelperClass.GetSourceFilePath()))
-                    this.CFileReadobj.Add(this.m_objHelperClass.GetSourceFilePath(), this.f_cfileobj);
+                    this.CFileReadobj.Add(this.m_objHelperClass.GetSourceFilePath(), f_cfileobj);
 
             }
             catch (Exception exp)

@@ -4,7 +4,6 @@ using TORTEZA.MailExaminerCommon;
 using TORTEZA.MessagingHelper;
 using TORTEZA.Reader;
 using TORTEZA.Reader.Reader2;
-using TORTEZA.MboxHelper.LoadMessage;
 using TORTEZA.SysMessagingItems;
 using log4net;
 using System;

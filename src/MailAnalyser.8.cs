@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 using TORTEZA.MailExaminerCommon;
-using TORTEZA.MboxHelperUtils;
 using TORTEZA.MemoryMappedFiles;
 using TORTEZA.MessagingHelper;
 using TORTEZA.Reader;
@@ -16,7 +15,6 @@ using TORTEZA.Reader.Reader2;
 using TORTEZA.SysMessagingItems;
 using TORTEZA.SysReader2Helper;
 
-using Chilkat;
 using MimeKit;
 using MimeKit.Tnef;
 namespace TORTEZA.MboxEngine
@@ -202,7 +200,7 @@ namespace TORTEZA.MboxEngine
                 int i = 0;
 
                 // A file chosen for this mailbox takes precedence. Otherwise the path is the
-                // parent_path of the folder entry whose Id matches, or null if none matches.
+                // Path of the folder entry whose Id matches, or null if none matches.
                 if (SelectedFile.ContainsKey(p_objFolderId.m_objMailboxId.m_strMailboxID))
                     CurrentFilePath = SelectedFile[p_objFolderId.m_objMailboxId.m_strMailboxID];
                 else
@@ -210,7 +208,7 @@ namespace TORTEZA.MboxEngine
                     var fold = LstFolders.OfType<FolderInfo>().ToList();
                     var targetFolderId = p_objFolderId.m_strFolderID.ToString();
                     CurrentFilePath = fold.Where(f => f.Id == targetFolderId)
-                                    .Select(f => f.parent_path)
+                                    .Select(f => f.Path)
                                     .FirstOrDefault();
                     ClikcedFolderParent = CurrentFilePath;
                 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using Chilkat;
 using TORTEZA.MboxHelper;
 using System.Text.RegularExpressions;
 using TORTEZA.Reader.Reader2;
@@ -13,8 +12,6 @@ using TORTEZA.MemoryMappedFiles;
 using TORTEZA.SysMessagingItems;
 using TORTEZA.MailExaminerCommon;
 using TORTEZA.MessagingHelper;
-using TORTEZA.SysExceptionHolder;
-using TORTEZA.Reader2Helper;
 
 
 namespace TORTEZA.MboxEngine

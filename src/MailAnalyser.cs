@@ -10,7 +10,6 @@ using TORTEZA.Exceptions;
 using TORTEZA.SysMessagingItems;
 using TORTEZA.MailExaminerCommon;
 using TORTEZA.SysReader2Helper;
-using TORTEZA.Logger;
 
 namespace TORTEZA.MboxEngine
 {
@@ -201,6 +200,20 @@ namespace TORTEZA.MboxEngine
         public event Reader.AttachmentFound eGetAttachment;
         public event Reader.UpdatePercentage eGetPercentage;
         public event Reader.FolderItemsCompletion eFolderItemsCompletion;
+
+        // The names the engine raises the events above by.
+        private Reader.MailboxFound mailboxFoundHandler { get { return eGetMailbox; } set { eGetMailbox = value; } }
+        private Reader.FolderFound folderFound { get { return eGetFolder; } set { eGetFolder = value; } }
+        private Reader.MailFound mailFoundHandler { get { return eGetMail; } set { eGetMail = value; } }
+        private Reader.AttachmentFound attachmentFoundHandler { get { return eGetAttachment; } set { eGetAttachment = value; } }
+        private Reader.UpdatePercentage percentageHandler { get { return eGetPercentage; } set { eGetPercentage = value; } }
+        private Reader.FolderItemsCompletion folderItemsCompletedHandler { get { return eFolderItemsCompletion; } set { eFolderItemsCompletion = value; } }
+        private Reader.CalendarFound calendarFoundHandler;
+        private Reader.ContactFound contactFoundHandler;
+        private Reader.TaskFound taskFoundHandler;
+        private Reader.NoteFound noteFoundHandler;
+        private Reader.JournalFound journalFoundHandler;
+        private Reader.DistributionListFound distributionListFoundHandler;
         #endregion
         #region Constructor
         public MailAnalyser(string p_strkey)
