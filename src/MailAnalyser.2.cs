@@ -23,7 +23,8 @@ namespace TORTEZA.MboxEngine
         /// Walks one directory level. Files already accepted into LstFiles become folders, and each
         /// subdirectory becomes a folder and is walked in turn, with the new folder's Id as the
         /// parent. Keys drop ".sbd" (and ".mbx" for directories), so a mailbox file and its
-        /// companion directory share one FolderInfo. The returned flag is always false.
+        /// companion directory share one FolderInfo. The returned flag is true once the walk finishes,
+        /// and false after a stop.
         /// </summary>
         private bool IterateFolder(string p_strPath, string p_strParentId)
         {
@@ -141,7 +142,7 @@ namespace TORTEZA.MboxEngine
                     }
                 }
             }
-            bAvailFile = status;
+            bAvailFile = !m_bStopProcess;
             return bAvailFile;
         }
         #endregion
@@ -566,8 +567,8 @@ namespace TORTEZA.MboxEngine
             //memory validation
             if ((p_iIndex - 2) >= 0)
             {
-                // Besides "From " after a line break, an X-GM- header or a CRLF followed by "From
-                // " and a fixed byte pattern also count as a start.
+                // Besides "From " after a line break, a CRLF followed by "From " and a fixed byte
+                // pattern also counts as a start.
                 if ((p_bytMailData[p_iIndex - 1] == 10 ||
                      p_bytMailData[p_iIndex - 1] == 13) &&
                      (p_bytMailData[p_iIndex] == 70 &&
@@ -575,12 +576,6 @@ namespace TORTEZA.MboxEngine
                      p_bytMailData[p_iIndex + 2] == 111 &&
                      p_bytMailData[p_iIndex + 3] == 109) &&
                      p_bytMailData[p_iIndex + 4] == 32)
-                    return true;
-                else if (p_bytMailData[p_iIndex] == 88 &&
-                    p_bytMailData[p_iIndex + 1] == 45 &&
-                     p_bytMailData[p_iIndex + 2] == 71 &&
-                     p_bytMailData[p_iIndex + 3] == 77 &&
-                     p_bytMailData[p_iIndex + 4] == 45)
                     return true;
                 else if (p_bytMailData[p_iIndex] == 13 &&
                     p_bytMailData[p_iIndex + 1] == 10 &&

@@ -108,7 +108,7 @@ namespace TORTEZA.MboxEngine
                                         bFromPresentInStartMail = true;
                                     }
                                 }
-                                else if (bSearchMail && (lStartMailOffset > 0)
+                                else if (bSearchMail && (lEndSearchOffset >= 0)
                                     && (IsMessageIDMarkerFound(ref arrFileBytes, ref i32index) || IsMIMEMarkerFound(ref arrFileBytes, ref i32index)))
                                 {
                                     bSearchMail = false;

@@ -409,8 +409,8 @@ namespace TORTEZA.MboxEngine
                 return null;
 
             string strDestinationPath = m_strDestFolderPath;
-            if (!strDestinationPath.EndsWith("\\"))
-                strDestinationPath = strDestinationPath + "\\";
+            if (!strDestinationPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                strDestinationPath = strDestinationPath + Path.DirectorySeparatorChar;
 
             try
             {
@@ -461,6 +461,7 @@ namespace TORTEZA.MboxEngine
             ThreadParams objThreadParam = new ThreadParams();
             objThreadParam.m_doneEvent = new ManualResetEvent(false);
             objGetMailListParms.m_objThreadParam = objThreadParam;
+            objGetMailListParms.m_objMailIds = new MailID[p_objMailIds.Length];
             p_objMailIds.CopyTo(objGetMailListParms.m_objMailIds, 0);
 
             // avoid thread pool due to issues related to resetevent.
@@ -527,6 +528,7 @@ namespace TORTEZA.MboxEngine
             ThreadParams objThreadParam = new ThreadParams();
             objThreadParam.m_doneEvent = new ManualResetEvent(false);
             objGetAttchmtFromIndx.m_objThreadParam = objThreadParam;
+            objGetAttchmtFromIndx.m_objAttachmentIds = new AttachmentID[p_objAttachmentIds.Length];
             p_objAttachmentIds.CopyTo(objGetAttchmtFromIndx.m_objAttachmentIds, 0);
 
             // avoid thread pool due to issues related to resetevent.
