@@ -27,12 +27,20 @@ namespace TORTEZA.MessagingHelper
 
         public void MailHeaderPropertiesMappingUsingChilkat(string p_strEmlPath, string p_strFolderPath, string p_strDestPath)
         {
-            MapMessage(MimeMessage.Load(new MemoryStream(File.ReadAllBytes(p_strEmlPath))));
+            MapMessage(LoadFile(p_strEmlPath));
         }
 
         public void MailHeaderPropertiesMappingUsingChilkat(byte[] p_bytEml, string p_strFolderPath, string p_strDestPath)
         {
             MapMessage(MimeMessage.Load(new MemoryStream(p_bytEml)));
+        }
+
+        /// <summary>
+        /// Loads the whole file first, so the message may be written back to the same path.
+        /// </summary>
+        private static MimeMessage LoadFile(string p_strEmlPath)
+        {
+            return MimeMessage.Load(new MemoryStream(File.ReadAllBytes(p_strEmlPath)));
         }
 
         /// <summary>
@@ -83,7 +91,7 @@ namespace TORTEZA.MessagingHelper
         /// </summary>
         public Attachment GetAttachmentUsingChilkat(string p_strEmlPath, AttachmentID p_objAttachmentID, string p_strFolderPath, string p_strDestPath)
         {
-            MimeMessage objMessage = MimeMessage.Load(new MemoryStream(File.ReadAllBytes(p_strEmlPath)));
+            MimeMessage objMessage = LoadFile(p_strEmlPath);
             MimeEntity objEntity = objMessage.Attachments.ElementAtOrDefault(int.Parse(p_objAttachmentID.m_strAttachmentID));
             if (objEntity == null)
                 return null;
@@ -107,7 +115,7 @@ namespace TORTEZA.MessagingHelper
         {
             MimeMessage objMessage;
             if (File.Exists(p_objMail.m_strEMLFilePath))
-                objMessage = MimeMessage.Load(new MemoryStream(File.ReadAllBytes(p_objMail.m_strEMLFilePath)));
+                objMessage = LoadFile(p_objMail.m_strEMLFilePath);
             else
             {
                 objMessage = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(p_objMail.TransportMessageHeader + "\r\n")));
