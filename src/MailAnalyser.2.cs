@@ -183,8 +183,9 @@ namespace TORTEZA.MboxEngine
                                 // emlx header patterns.
                                 IsMbox = IsMBOXMarkerFound(ref bActualData, ref i);
                                 // .eml files are left out because they already hold a single
-                                // message.
-                                if (IsMbox && !strItem.EndsWith(".eml"))
+                                // message, and a file listed by an earlier scan is not listed
+                                // again.
+                                if (IsMbox && !strItem.EndsWith(".eml") && !LstFiles.Contains(strItem))
                                 {
                                     LstFiles.Add(strItem);
                                 }
@@ -479,7 +480,8 @@ namespace TORTEZA.MboxEngine
                     p_bytMailData[p_iIndex + 3] == 114 &&
                     p_bytMailData[p_iIndex + 4] == 110 &&
                     p_bytMailData[p_iIndex + 5] == 45 &&
-                    p_bytMailData[p_iIndex + 6] == 112 &&
+                    (p_bytMailData[p_iIndex + 6] == 80 ||
+                    p_bytMailData[p_iIndex + 6] == 112) &&
                     p_bytMailData[p_iIndex + 7] == 97 &&
                     p_bytMailData[p_iIndex + 8] == 116 &&
                     p_bytMailData[p_iIndex + 9] == 104 &&
@@ -1043,6 +1045,7 @@ namespace TORTEZA.MboxEngine
                 catch (Exception ex)
                 {
                     m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
+                    return false;
                 }
                 finally
                 {
@@ -1055,8 +1058,7 @@ namespace TORTEZA.MboxEngine
                     objCFilePoolObj = null;
                     GC.Collect();
                 }
-                // Reached after a caught exception as well, so an exception during the write still
-                // returns true.
+                // Reached only when the write succeeded.
                 return true;
             }
         }

@@ -41,11 +41,11 @@ namespace TORTEZA.MboxEngine
                     // catch then logs the error.
                     var Foldername = p_objMailID.m_strMailID.Substring(0, p_objMailID.m_strMailID.IndexOf('*'));
                     m_objHelperClass.m_strSourceFilePath = Foldername;
-                    // The lookup checks two forms of the key but only indexes by the full path. A
-                    // match on the file name alone reaches the indexer with a key that may be
-                    // absent, which throws.
-                    if (FoldrPathToIDMap.ContainsKey(Foldername) || FoldrPathToIDMap.ContainsKey(Path.GetFileNameWithoutExtension(Foldername)))
+                    // The folder is looked up by the full path, then by the file name alone.
+                    if (FoldrPathToIDMap.ContainsKey(Foldername))
                         m_objFolder = FoldrPathToIDMap[Foldername];
+                    else if (FoldrPathToIDMap.ContainsKey(Path.GetFileNameWithoutExtension(Foldername)))
+                        m_objFolder = FoldrPathToIDMap[Path.GetFileNameWithoutExtension(Foldername)];
                 }
                 else
                     strSourceFilePath = m_objHelperClass.GetSourceFilePath();
@@ -426,10 +426,7 @@ namespace TORTEZA.MboxEngine
                 if (folderFound != null)
                     folderFound(m_objFolder);
                 Usingfoldermode = true;
-                // The membership test uses the file name, but the key added is the full path. A
-                // second call for the same path can therefore reach Add with an existing key and
-                // throw.
-                if (!Foldermodefileadded.ContainsKey(strName))
+                if (!Foldermodefileadded.ContainsKey(m_objFolder.m_folderPath))
                 {
                     Foldermodefileadded.Add(m_objFolder.m_folderPath, folder);
                     if (!AddedFileList.ContainsKey(folder.Id))

@@ -15,9 +15,8 @@ namespace TORTEZA.MboxEngine
 	public partial class MailAnalyser : IReader2, IReader
 	{
 		/// <summary>
-		/// Copies one message's raw bytes from the mailbox file into an EML file. Returns false
-		/// only on null or empty arguments or a failed read on the small-message path. Exceptions
-		/// are logged and still return true.
+		/// Copies one message's raw bytes from the mailbox file into an EML file. Returns false on
+		/// null or empty arguments, a failed read of the last part, or a logged exception.
 		/// </summary>
 		private bool SaveEML(CFile p_objCFile, string f_strEMLFileName, MboxMailInfo f_objMboxMailInfo)
 		{
@@ -61,11 +60,14 @@ namespace TORTEZA.MboxEngine
 								fileStream.Write(data, 0, int_0);
 								num2 += int_0;
 							}
+							else
+								return false;
 						}
 					}
 					catch (Exception ex)
 					{
 						m_objHelperClass.m_objLogFile.Error(("MailAnalyser : SaveEML() ->" + ex.Message) + "\n" + ex.StackTrace);
+						return false;
 					}
 					finally
 					{
@@ -86,6 +88,7 @@ namespace TORTEZA.MboxEngine
 					catch (Exception ex2)
 					{
 						m_objHelperClass.m_objLogFile.Error(("MailAnalyser : SaveEML() ->" + ex2.Message) + "\n" + ex2.StackTrace);
+						return false;
 					}
 				}
 				return true;

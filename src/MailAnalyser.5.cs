@@ -158,9 +158,10 @@ namespace TORTEZA.MboxEngine
                                         // and later replaced by SentOn.
                                         DateTime dtReceivedDateTime = DateTime.MinValue;
                                         // The break leaves the main loop, so the current temporary
-                                        // file is not deleted.
+                                        // file is deleted first.
                                         if (m_bStopProcess && m_objScanType == ScanType.DeepScan)
                                         {
+                                            File.Delete(strCompleteFilePathToWrite_);
                                             break;
                                         }
                                         if (objMailManipulator.m_objMail.HTMLBody == "" && objMailManipulator.m_objMail.Body != "") objMailManipulator.m_objMail.HTMLBody = objMailManipulator.m_objMail.Body;
@@ -173,13 +174,15 @@ namespace TORTEZA.MboxEngine
                                             // A Date: header found in the raw transport headers
                                             // takes priority over the date the header mapping
                                             // gave.
-                                            if (objMailManipulator.m_objMail.TransportMessageHeader.Contains("Date:"))
+                                            if (("\r\n" + objMailManipulator.m_objMail.TransportMessageHeader).Contains("\r\nDate: "))
                                             {
-                                                // The value starts right after "Date: " and runs to
-                                                // the next CRLF. If the header is the last one and
-                                                // has no CRLF, idx is -1, Substring throws, and the
-                                                // empty catch keeps the date as it was.
-                                                int index = objMailManipulator.m_objMail.TransportMessageHeader.IndexOf("Date: ") + "Date: ".Length;
+                                                // The value starts right after a "Date: " that
+                                                // starts a line (the CRLF put in front skips
+                                                // Resent-Date) and runs to the next CRLF. If the
+                                                // header is the last one and has no CRLF, idx is
+                                                // -1, Substring throws, and the empty catch keeps
+                                                // the date as it was.
+                                                int index = ("\r\n" + objMailManipulator.m_objMail.TransportMessageHeader).IndexOf("\r\nDate: ") + "Date: ".Length;
                                                 string result = objMailManipulator.m_objMail.TransportMessageHeader.Substring(index, objMailManipulator.m_objMail.TransportMessageHeader.Length - index);
                                                 var idx = result.IndexOf("\r\n");
                                                 string result1 = result.Substring(0, idx);
@@ -197,9 +200,10 @@ namespace TORTEZA.MboxEngine
                                                 objMailManipulator.m_objMail.SentOn = Senton;
                                                 // The mail is rewritten to a new .eml file with the
                                                 // corrected date, and the later steps use that path.
-                                                // The first temporary file is not deleted here.
+                                                // The first temporary file is deleted here.
                                                 string filepath = m_objHelperClass.m_strDestinationPath + m_ReaderGuid.ToString() + Guid.NewGuid().ToString() + "_" + objMboxMailInfo_.m_lStartMailOffset.ToString() + ".eml";
                                                 objMailManipulator.convertEmailItemToEml(ref objMailManipulator.m_objMail, filepath, m_objHelperClass.m_strDestinationPath);
+                                                File.Delete(strCompleteFilePathToWrite_);
                                                 strCompleteFilePathToWrite_ = filepath;
                                             }
                                         }
@@ -233,6 +237,7 @@ namespace TORTEZA.MboxEngine
                                             }
                                             if (m_bStopProcess && m_objScanType == ScanType.DeepScan)
                                             {
+                                                File.Delete(strCompleteFilePathToWrite_);
                                                 break;
                                             }
                                             SysReader2CommanMethods objectSysreader = null;
@@ -258,12 +263,15 @@ namespace TORTEZA.MboxEngine
                                                                 objectSysreader = new SysReader2CommanMethods();
                                                                 // applyFilter sets this flag to false to reject the
                                                                 // mail; a rejected mail is set to null, so it is
-                                                                // neither reported nor counted and its file is not
-                                                                // cleaned up below.
+                                                                // neither reported nor counted, and its file is
+                                                                // deleted here since the cleanup below skips it.
                                                                 bool isEmailFiltered = true;
                                                                 objectSysreader.applyFilter(ref isEmailFiltered, m_objGetFolderItemsParams, objMailManipulator.m_objMail, MailItemType.EMAIL);
                                                                 if (isEmailFiltered == false)
+                                                                {
+                                                                    File.Delete(objMailManipulator.m_objMail.m_strEMLFilePath);
                                                                     objMailManipulator.m_objMail = null;
+                                                                }
                                                             }
                                                         }
                                                     }
@@ -328,7 +336,7 @@ namespace TORTEZA.MboxEngine
                                                                 if (s.Contains("test13")) test13++;
                                                             }
                                                             if (s.StartsWith("\""))
-                                                                Test1 = s.Replace("\"", "");
+                                                                Test1 = Test1.Replace("\"", "");
 
                                                             // An empty char array trims white space, the same as
                                                             // Trim() with no arguments.
@@ -542,8 +550,8 @@ namespace TORTEZA.MboxEngine
                                                                 try
                                                                 {
                                                                     // An empty label (for example after a trailing
-                                                                    // comma) is skipped, and the mail is not reported
-                                                                    // for it.
+                                                                    // comma) is skipped, and the mail is not filed
+                                                                    // under it.
                                                                     if (path == "")
                                                                     {
                                                                         continue;
@@ -584,12 +592,6 @@ namespace TORTEZA.MboxEngine
                                                                     m_objHelperClass.m_objLogFile.Error(e.Message + "\n" + e.StackTrace);
                                                                 }
                                                             }
-                                                            // The mail is reported and counted once for each
-                                                            // label it carries, so a mail with three labels is
-                                                            // counted three times.
-                                                            mailFoundHandler.Invoke(objMailManipulator.m_objMail);
-                                                            m_uiSuccessMailCnt++;
-
                                                         }
                                                     }
                                                     catch (Exception e)
@@ -600,9 +602,8 @@ namespace TORTEZA.MboxEngine
 
                                                 }
 
-                                                // The mail is reported and counted once more after
-                                                // the label loop, so a labelled mail is reported one
-                                                // time more than its label count.
+                                                // The mail is reported and counted once, after its
+                                                // labels were filed.
                                                 mailFoundHandler.Invoke(objMailManipulator.m_objMail);
                                                 m_uiSuccessMailCnt++;
                                             }

@@ -68,6 +68,7 @@ namespace TORTEZA.MboxEngine
                     // reported again if this pass fails early.
                     objMailManipulator.m_objMail = null;
                     mailInfo = null;
+                    mimeStr = string.Empty;
 
                     // Queue is empty but the workers are still running, so wait until a worker
                     // signals that it has queued more.
@@ -669,14 +670,6 @@ namespace TORTEZA.MboxEngine
                                         {
                                             try
                                             {
-                                                // In get-mail mode the saved EML file is deleted
-                                                // once its headers have been mapped.
-                                                if (objGetFolderItemsParams.m_oGetParams.EnumMode.Equals(Mode.EM_GET_MAIL))
-                                                {
-                                                    if (File.Exists(objMailManipulator.m_objMail.m_strEMLFilePath))
-                                                        File.Delete(objMailManipulator.m_objMail.m_strEMLFilePath);
-                                                }
-
                                                 // Only an email-level filter can drop the mail. When
                                                 // applyFilter clears the flag, the mail is not
                                                 // reported.
@@ -693,6 +686,14 @@ namespace TORTEZA.MboxEngine
                                                     // the handler call and the counter below.
                                                     if (!bApplyFilter)
                                                         objMailManipulator.m_objMail = null;
+                                                }
+
+                                                // In get-mail mode the saved EML file is deleted
+                                                // once its headers have been mapped and filtered.
+                                                if (objGetFolderItemsParams.m_oGetParams.EnumMode.Equals(Mode.EM_GET_MAIL))
+                                                {
+                                                    if (File.Exists(mboxMailInfo.m_strEmlPath))
+                                                        File.Delete(mboxMailInfo.m_strEmlPath);
                                                 }
                                             }
                                             catch (Exception)
@@ -724,8 +725,6 @@ namespace TORTEZA.MboxEngine
 
                                         objMailManipulator = null;
                                         objreader2methods = null;
-
-                                        attachFilterOptions = null;
                                     }
                                 }
                             }

@@ -98,7 +98,7 @@ namespace TORTEZA.MboxEngine
             {
                 m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
             }
-            return true;
+            return false;
         }
                 
         private void ResetMailList()
@@ -262,6 +262,7 @@ namespace TORTEZA.MboxEngine
             }
             catch (Exception ex)
             {
+                return false;
             }
             //
             return true;
@@ -760,16 +761,12 @@ namespace TORTEZA.MboxEngine
                 objBinaryFormat.Serialize(stream, m_objFolder);
 
                 /* ++ PST Serialize and Deserialize */
-                if (LstFiles != null)
-                    objBinaryFormat.Serialize(stream, LstFiles);
-                if (LstFolders != null)
-                    objBinaryFormat.Serialize(stream, LstFolders);
-                if(ScannedFolderList !=null)
-                    objBinaryFormat.Serialize(stream, ScannedFolderList);
-                if (FoldrPathToIDMap != null)
-                    objBinaryFormat.Serialize(stream, FoldrPathToIDMap);
-                if (MailMappedFolderDict != null)
-                    objBinaryFormat.Serialize(stream, MailMappedFolderDict);
+                // DeSerialize reads every member in this order, so a missing one is written empty.
+                objBinaryFormat.Serialize(stream, LstFiles ?? new ArrayList());
+                objBinaryFormat.Serialize(stream, LstFolders ?? new ArrayList());
+                objBinaryFormat.Serialize(stream, ScannedFolderList ?? new Dictionary<string, FolderObject>());
+                objBinaryFormat.Serialize(stream, FoldrPathToIDMap ?? new Dictionary<string, Folder>());
+                objBinaryFormat.Serialize(stream, MailMappedFolderDict ?? new Dictionary<string, List<string>>());
 
                 /* -- PST Serialize and Deserialize */
 

@@ -104,6 +104,7 @@ namespace TORTEZA.MboxEngine
 
                 if (objMail != null)
                 {
+                    l_iSecAppliedMail++;
                     if (mailFoundHandler != null)
                         mailFoundHandler(objMail);
                 }
@@ -281,8 +282,8 @@ namespace TORTEZA.MboxEngine
                             }
                             else if (CurrentFilePath != null && CFileReadobj.ContainsKey(CurrentFilePath))
                             {
-                                m_CFileRead = CFileReadobj[ClikcedFolderParent];
-                                m_objHelperClass.m_strSourceFilePath = ClikcedFolderParent;
+                                m_CFileRead = CFileReadobj[CurrentFilePath];
+                                m_objHelperClass.m_strSourceFilePath = CurrentFilePath;
                             }
                             else
                             {
@@ -322,11 +323,11 @@ namespace TORTEZA.MboxEngine
                         // The cached reader is opened before every message, because
                         // writeDataToFile reads through it.
                         m_CFileRead.OpenFile();
+                        objItem.m_objMail = null;
                         // The mail is built and reported only when the slice was written to the
                         // temp file.
                         if (writeDataToFile(m_CFileRead, long.Parse(subStrings[0]), long.Parse(subStrings[1]), TempFile))
                         {
-                            objItem.m_objMail = null;
                             #region mapping
                             objItem.m_objMail = new Mail();
                             objItem.m_objMail.m_objMailID = new MailID();
@@ -623,8 +624,8 @@ namespace TORTEZA.MboxEngine
                     {
                         plainText = plainText.Substring(plainText.LastIndexOf(","), (plainText.Length - plainText.LastIndexOf(",")));
                         plainText = plainText.Replace(",", "");
-                        return plainText;
                     }
+                    return plainText;
                 }
                 catch (Exception ex)
                 {
@@ -640,8 +641,12 @@ namespace TORTEZA.MboxEngine
                 {
                     while (i < input.Length)
                     {
-                        // ignore soft line breaks
-                        if (input[i] == '=' && input[i + 1] == '\r' && input[i + 2] == '\n')
+                        // ignore soft line breaks, also "=" before a bare LF or at the end
+                        if (input[i] == '=' && (i + 1 == input.Length || input[i + 1] == '\n'))
+                        {
+                            i = i + 2;
+                        }
+                        else if (input[i] == '=' && input[i + 1] == '\r' && input[i + 2] == '\n')
                         {
                             i = i + 3;
                         }
@@ -650,8 +655,7 @@ namespace TORTEZA.MboxEngine
                             // get hex code
                             string hexstr = input;
 
-                            // "=XX" becomes the single byte with hex value XX. An "=" near the end
-                            // of the input throws here and lands in the catch below.
+                            // "=XX" becomes the single byte with hex value XX.
                             hexstr = hexstr.Substring(i + 1, 2);
                             int num = Convert.ToInt32(hexstr, 16);
                             byte character = Convert.ToByte(num);
@@ -698,9 +702,9 @@ namespace TORTEZA.MboxEngine
                 return Encoding.UTF8.GetString(bytes.ToArray());
             else
             {
-                // Text labelled ISO-2022-JP is decoded with Shift_JIS.
+                // Text labelled ISO-2022-JP is decoded with ISO-2022-JP.
                 if (string.Compare(bodycharset, "ISO-2022-JP", true) == 0)
-                    return Encoding.GetEncoding("Shift_JIS").GetString(bytes.ToArray());
+                    return Encoding.GetEncoding("ISO-2022-JP").GetString(bytes.ToArray());
                 else
                     return Encoding.GetEncoding(bodycharset).GetString(bytes.ToArray());
             }

@@ -44,8 +44,9 @@ namespace TORTEZA.MboxEngine
         }
 
         /// <summary>
-        /// Quoted-printable decode. Soft line breaks ("=\r\n") are dropped, "=XX" becomes one byte,
-        /// and every other char is taken as a single byte, so the input is expected to be ASCII.
+        /// Quoted-printable decode. Soft line breaks ("=\r\n", "=\n", a final "=") are dropped,
+        /// "=XX" becomes one byte, and every other char is taken as a single byte, so the input is
+        /// expected to be ASCII.
         /// </summary>
         private string NormalDecode(string input, string bodycharset)
         {
@@ -57,8 +58,12 @@ namespace TORTEZA.MboxEngine
             {
                 while (i < input.Length)
                 {
-                    // The soft-break test reads i+1 and i+2, so an '=' near the end of the input
-                    // throws. The catch then falls through and decodes the bytes gathered so far.
+                    // A soft line break is "=" before CRLF, before a bare LF or at the end.
+                    if (input[i] == '=' && (i + 1 == input.Length || input[i + 1] == '\n'))
+                    {
+                        i = i + 2;
+                        continue;
+                    }
                     if (input[i] == '=' && input[i + 1] == '\r' && input[i + 2] == '\n')
                     {
                         i = i + 3;
@@ -91,11 +96,11 @@ namespace TORTEZA.MboxEngine
                 return Encoding.UTF8.GetString(q.ToArray()); // Return UTF-8 encoded byte array
             else
             {
-                // The case-insensitive compare routes ISO-2022-JP bodies to the Shift_JIS decoder.
+                // The case-insensitive compare routes ISO-2022-JP bodies to the ISO-2022-JP decoder.
                 // Any other name goes to Encoding.GetEncoding, which throws for an unknown charset
                 // name.
                 if (String.Compare(bodycharset, "ISO-2022-JP", true) == 0)
-                    return Encoding.GetEncoding("Shift_JIS").GetString(q.ToArray()); //Return Shift_JIS encoded byte array
+                    return Encoding.GetEncoding("ISO-2022-JP").GetString(q.ToArray()); //Return ISO-2022-JP encoded byte array
                 else
                     return Encoding.GetEncoding(bodycharset).GetString(q.ToArray());
             }
@@ -114,10 +119,9 @@ namespace TORTEZA.MboxEngine
             {
                 string CorrectedString = Regex.Replace(All_folder, @"\t|\n|\r", "");
                 CorrectedString = CorrectedString.Replace(@"///", "//");
-                // For a quoted label this restarts from the raw input, so the tab/newline removal
-                // and "///" collapse above are discarded and only the quotes are removed.
+                // A quoted label also loses its quotes.
                 if (All_folder.StartsWith("\""))
-                    CorrectedString = All_folder.Replace("\"", "");
+                    CorrectedString = CorrectedString.Replace("\"", "");
                 CorrectedString = CorrectedString.TrimStart();
                 CorrectedString = CorrectedString.TrimEnd();
                 return CorrectedString;
@@ -141,9 +145,11 @@ namespace TORTEZA.MboxEngine
 
             try
             {
-                if (f_objMailManipulator.m_objMail.TransportMessageHeader.Contains(@"Date:"))
+                // The CRLF put in front makes the search match only a Date header that starts a
+                // line, not one such as Resent-Date.
+                if (("\r\n" + f_objMailManipulator.m_objMail.TransportMessageHeader).Contains("\r\nDate: "))
                 {
-                    int val = f_objMailManipulator.m_objMail.TransportMessageHeader.IndexOf("Date: ") + "Date: ".Length;
+                    int val = ("\r\n" + f_objMailManipulator.m_objMail.TransportMessageHeader).IndexOf("\r\nDate: ") + "Date: ".Length;
 
                     string v = f_objMailManipulator.m_objMail.TransportMessageHeader.Substring(val, f_objMailManipulator.m_objMail.TransportMessageHeader.Length - val);
 
@@ -166,7 +172,7 @@ namespace TORTEZA.MboxEngine
                     // offset, so two messages never share a path even at equal offsets.
                     string finalEMLPath = m_objHelperClass.m_strDestinationPath + m_ReaderGuid.ToString() + Guid.NewGuid() + "_" + EMLStartoffset + ".eml";
                     f_objMailManipulator.convertEmailItemToEml(ref f_objMailManipulator.m_objMail, finalEMLPath, m_objHelperClass.m_strDestinationPath);
-                    f_objMailManipulator.m_objMail.m_strEMLFilePath = f_strEMLFileName;
+                    f_objMailManipulator.m_objMail.m_strEMLFilePath = finalEMLPath;
                 }
                 return f_objMailManipulator;
             }
@@ -203,9 +209,8 @@ namespace TORTEZA.MboxEngine
             HasFolder = true;
         }
         /// <summary>
-        /// A message with several labels is handed to mailFoundHandler and counted as a success
-        /// once per non-empty label. So the handler and the success count can see the same mail
-        /// more than once.
+        /// Files the message under each non-empty label, then hands it to mailFoundHandler and
+        /// counts it as a success once, also when it carries no label.
         /// </summary>
         public void TakeOutFileMailProcessing(MboxMailInfo f_objMboxMailInfo, MailManipulator f_objMailManipulator)
         {
@@ -237,11 +242,9 @@ namespace TORTEZA.MboxEngine
                         TakeoutNestedfolderhandler(folder_corrected, FolderMailsOffset, f_objMboxMailInfo);
                     else
                         TakeoutFlatFolderHandler(folder_corrected, FolderMailsOffset, f_objMboxMailInfo);
-
-                    mailFoundHandler(f_objMailManipulator.m_objMail);
-                    m_uiSuccessMailCnt++;
-
                 }
+                mailFoundHandler(f_objMailManipulator.m_objMail);
+                m_uiSuccessMailCnt++;
             }
             catch (Exception ex)
             {

@@ -98,15 +98,25 @@ namespace MboxEngine.Tests
             Assert.Equal(new[] { "Inbox", "Sent", "Sub" }, host.Mailboxes.Select(m => m.m_strMailboxName).OrderBy(n => n));
             Assert.Equal(3, host.Folders.Count);
             Assert.Equal(5, host.Mails.Count);
+
+            // Scanning again reports each mailbox file's folder and mails once more.
+            host.Folders.Clear();
+            host.Mails.Clear();
+            Assert.True(host.Scan(hierarchy: false));
+            Assert.Equal(3, host.Folders.Count);
+            Assert.Equal(5, host.Mails.Count);
         }
 
         [Fact]
         public void Scan_GmailTakeout_ReportsLabelFoldersThatListTheirMails()
         {
             Host host = new Host();
-            host.Create(host.Source("takeout.mbox"));
+            string source = host.Source("takeout.mbox");
+            host.Create(source);
             Assert.True(host.Scan());
 
+            // Each mail is reported once, however many labels it carries.
+            Assert.Equal(new[] { "Body of takeout mail 1.", "Body of takeout mail 2.", "Body of takeout mail 3." }, host.Mails.Select(m => m.Body.Trim()));
             Mailbox mailbox = Assert.Single(host.Mailboxes);
             Assert.Equal(new[] { "Archived", "Important", "Inbox", "Projects", "Work" }, host.Folders.Select(f => f.m_strFolderName).OrderBy(n => n));
             Assert.Equal(mailbox.m_objMailboxID.m_strMailboxID, host.Folder("Work").m_parentFolderID);
@@ -119,6 +129,11 @@ namespace MboxEngine.Tests
             Assert.Equal("Body of takeout mail 3.", Bodies("Archived"));
             Assert.Equal("", Bodies("Work"));
             Assert.Contains("Subject: Takeout mail 1\r\n", host.Items(host.Folder("Inbox"), new GetParams())[0].TransportMessageHeader);
+
+            // A mail that can no longer be read is left out, and the one before it is not repeated.
+            string text = File.ReadAllText(source);
+            File.WriteAllText(source, text.Substring(0, text.IndexOf("From 1730")));
+            Assert.Equal("Body of takeout mail 1.", Bodies("Projects"));
         }
 
         [Fact]
@@ -180,7 +195,7 @@ namespace MboxEngine.Tests
             Assert.Equal(new[] { "Hello Bob,", "Bob," }, host.Mails.Select(m => m.Body.Split('\n')[0]));
 
             host.Mails.Clear();
-            host.Reader.GetMailList(new GetParams(), new[] { ids[1] });
+            Assert.Equal(1u, host.Reader.GetMailList(new GetParams(), new[] { ids[1] }));
             Assert.Equal("See the report.", Assert.Single(host.Mails).Body.Trim());
         }
 

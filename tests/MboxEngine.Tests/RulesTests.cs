@@ -52,6 +52,17 @@ namespace MboxEngine.Tests
         }
 
         [Fact]
+        public void Scan_GmailTakeout_ReportsAMailWithAnEmptyLabelHeader()
+        {
+            Host host = new Host();
+            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "takeout.mbox"));
+            host.Create(host.Source("empty-label.mbox", text.Replace("X-Gmail-Labels: Work/Projects,Archived", "X-Gmail-Labels: ")));
+            Assert.True(host.Scan());
+
+            Assert.Equal("Body of takeout mail 3.", host.Mails.Last().Body.Trim());
+        }
+
+        [Fact]
         public void GetMail_ReturnsNull_ForAnUnknownIdOrAMissingDestination()
         {
             Host host = new Host();
