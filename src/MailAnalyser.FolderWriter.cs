@@ -27,38 +27,38 @@ namespace TORTEZA.MboxEngine
 				if (f_objMboxMailInfo.m_lSize >= 5242880L)
 				{
 					byte[] data = null;
-					int int_0 = 1048576;
-					long num = f_objMboxMailInfo.m_lStartMailOffset;
-					long num2 = 0L;
+					int iBytesPlanned = 1048576;
+					long lReadOffset = f_objMboxMailInfo.m_lStartMailOffset;
+					long lBytesWritten = 0;
 					FileStream fileStream = null;
 					try
 					{
 						fileStream = new FileStream(f_strEMLFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
-						// int_0 counts bytes planned after each chunk, so the loop stops one chunk
-						// early. For example, a 5.5 MB message writes five full chunks here, and
-						// the tail handles the last 0.5 MB.
-						while (int_0 < f_objMboxMailInfo.m_lSize)
+						// iBytesPlanned counts bytes planned after each chunk, so the loop stops one
+						// chunk early. For example, a 5.5 MB message writes five full chunks here,
+						// and the tail handles the last 0.5 MB.
+						while (iBytesPlanned < f_objMboxMailInfo.m_lSize)
 						{
-							// A failed read skips writing and leaves num and num2 unchanged, but
-							// int_0 still advances. The next read then retries the same offset, so
-							// the output can come out shorter than m_lSize.
-							if (p_objCFile.ReadData(out data, (ulong)num, 1048576u))
+							// A failed read skips writing and leaves lReadOffset and lBytesWritten
+							// unchanged, but iBytesPlanned still advances. The next read then retries
+							// the same offset, so the output can come out shorter than m_lSize.
+							if (p_objCFile.ReadData(out data, (ulong)lReadOffset, 1048576))
 							{
 								fileStream.Write(data, 0, 1048576);
-								num2 += 1048576L;
-								num += 1048576L;
+								lBytesWritten += 1048576L;
+								lReadOffset += 1048576L;
 							}
-							int_0 += 1048576;
+							iBytesPlanned += 1048576;
 						}
-						if (num2 < f_objMboxMailInfo.m_lSize)
+						if (lBytesWritten < f_objMboxMailInfo.m_lSize)
 						{
-							// The remainder is always under m_lSize minus num2, so the cast to int
-							// cannot overflow here.
-							int_0 = (int)(f_objMboxMailInfo.m_lSize - num2);
-							if (p_objCFile.ReadData(out data, (ulong)num, (uint)int_0))
+							// The remainder is always under m_lSize minus lBytesWritten, so the cast to
+							// int cannot overflow here.
+							iBytesPlanned = (int)(f_objMboxMailInfo.m_lSize - lBytesWritten);
+							if (p_objCFile.ReadData(out data, (ulong)lReadOffset, (uint)iBytesPlanned))
 							{
-								fileStream.Write(data, 0, int_0);
-								num2 += int_0;
+								fileStream.Write(data, 0, iBytesPlanned);
+								lBytesWritten += iBytesPlanned;
 							}
 							else
 								return false;
@@ -66,7 +66,7 @@ namespace TORTEZA.MboxEngine
 					}
 					catch (Exception ex)
 					{
-						m_objHelperClass.m_objLogFile.Error(("MailAnalyser : SaveEML() ->" + ex.Message) + "\n" + ex.StackTrace);
+						m_objHelperClass.m_objLogFile.Error("MailAnalyser : SaveEML() ->" + ex.Message + "\n" + ex.StackTrace);
 						return false;
 					}
 					finally
@@ -85,9 +85,9 @@ namespace TORTEZA.MboxEngine
 						}
 						File.WriteAllBytes(f_strEMLFileName, data);
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						m_objHelperClass.m_objLogFile.Error(("MailAnalyser : SaveEML() ->" + ex2.Message) + "\n" + ex2.StackTrace);
+						m_objHelperClass.m_objLogFile.Error("MailAnalyser : SaveEML() ->" + ex.Message + "\n" + ex.StackTrace);
 						return false;
 					}
 				}
@@ -103,13 +103,13 @@ namespace TORTEZA.MboxEngine
 		/// </summary>
 		private void WriteAllMailsInQForFldr(object p_objThreadParam)
 		{
-			m_uiSuccessMailCnt = 0u;
+			m_uiSuccessMailCnt = 0;
 			MboxMailInfo mboxMailInfo = null;
-			short num = 0;
+			short iGCCollect = 0;
 			long fileSize = m_objHelperClass.GetFileSize();
-			string text = string.Empty;
+			string strFileName = string.Empty;
 			ThreadParams threadParams = (ThreadParams)p_objThreadParam;
-			int num2 = -1;
+			int ipercnt = -1;
 			CFile cFile = new CFile(m_objHelperClass.GetSourceFilePath());
 			MailManipulator mailManipulator = new MailManipulator();
 			mailManipulator.eGetAttachment += m_objMailManipulator_eGetAttachment;
@@ -137,9 +137,9 @@ namespace TORTEZA.MboxEngine
 					}
 					// Forces a collection every 101 successfully mapped mails to bound memory
 					// during long mailbox scans.
-					if (num > 100)
+					if (iGCCollect > 100)
 					{
-						num = 0;
+						iGCCollect = 0;
 						GC.Collect();
 					}
 					mboxMailInfo = (MboxMailInfo)m_objQMailObjToWrite.Dequeue();
@@ -154,8 +154,8 @@ namespace TORTEZA.MboxEngine
 					}
 					// The reader GUID plus the start offset gives each temporary file a unique
 					// name within this reader.
-					text = m_objHelperClass.m_strDestinationPath + m_ReaderGuid.ToString() + "_" + mboxMailInfo.m_lStartMailOffset.ToString() + ".eml";
-					if (!writeDataToFile(cFile, mboxMailInfo.m_lStartMailOffset, mboxMailInfo.m_lSize, text))
+					strFileName = m_objHelperClass.m_strDestinationPath + m_ReaderGuid.ToString() + "_" + mboxMailInfo.m_lStartMailOffset.ToString() + ".eml";
+					if (!writeDataToFile(cFile, mboxMailInfo.m_lStartMailOffset, mboxMailInfo.m_lSize, strFileName))
 					{
 						m_objHelperClass.m_objLogFile.Info("Read Error !!!");
 						continue;
@@ -168,27 +168,21 @@ namespace TORTEZA.MboxEngine
 						// Offsets alone could then repeat across files.
 						if (LstFiles != null && LstFiles.Count > 0)
 						{
-							MailID objMailID = mailManipulator.m_objMail.m_objMailID;
-							string strMailID;
-							((GenericItemID)mailManipulator.m_objMail.m_objMailID).m_strGenericID = (strMailID = $"{m_objHelperClass.m_strSourceFilePath}*{m_ReaderGuid.ToString()}{Guid.NewGuid().ToString()}{mboxMailInfo.m_lStartMailOffset.ToString()}");
-							objMailID.m_strMailID = strMailID;
+							mailManipulator.m_objMail.m_objMailID.m_strMailID = mailManipulator.m_objMail.m_objMailID.m_strGenericID = m_objHelperClass.m_strSourceFilePath + "*" + m_ReaderGuid.ToString() + Guid.NewGuid().ToString() + mboxMailInfo.m_lStartMailOffset.ToString();
 						}
 						else
 						{
-							MailID objMailID2 = mailManipulator.m_objMail.m_objMailID;
-							string strMailID;
-							((GenericItemID)mailManipulator.m_objMail.m_objMailID).m_strGenericID = (strMailID = m_ReaderGuid.ToString() + mboxMailInfo.m_lStartMailOffset.ToString());
-							objMailID2.m_strMailID = strMailID;
+							mailManipulator.m_objMail.m_objMailID.m_strMailID = mailManipulator.m_objMail.m_objMailID.m_strGenericID = m_ReaderGuid.ToString() + mboxMailInfo.m_lStartMailOffset.ToString();
 						}
-						((GenericItemID)mailManipulator.m_objMail.m_objMailID).m_objFolderID = m_objFolder.m_objFolderID;
+						mailManipulator.m_objMail.m_objMailID.m_objFolderID = m_objFolder.m_objFolderID;
 						MailMessage mailMessage = null;
 						try
 						{
 							// Loading and saving through MailBee rewrites the file in normalised
 							// form before header mapping. If parsing fails, the raw copy is kept.
 							mailMessage = new MailMessage();
-							mailMessage.LoadMessage(text);
-							mailMessage.SaveMessage(text);
+							mailMessage.LoadMessage(strFileName);
+							mailMessage.SaveMessage(strFileName);
 							mailMessage.Dispose();
 							mailMessage = null;
 						}
@@ -200,9 +194,9 @@ namespace TORTEZA.MboxEngine
 								mailMessage = null;
 							}
 						}
-						mailManipulator.MailHeaderPropertiesMapping(text, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath(), m_oAttachFilter);
-						mailManipulator.m_objMail.m_strEMLFilePath = text;
-						mboxMailInfo.SetProperties(mailManipulator.m_objMail.m_objMailID, mboxMailInfo.m_lStartMailOffset, mboxMailInfo.m_lEndMailOffset, mboxMailInfo.m_lEndMailOffset - mboxMailInfo.m_lStartMailOffset, text);
+						mailManipulator.MailHeaderPropertiesMapping(strFileName, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath(), m_oAttachFilter);
+						mailManipulator.m_objMail.m_strEMLFilePath = strFileName;
+						mboxMailInfo.SetProperties(mailManipulator.m_objMail.m_objMailID, mboxMailInfo.m_lStartMailOffset, mboxMailInfo.m_lEndMailOffset, mboxMailInfo.m_lEndMailOffset - mboxMailInfo.m_lStartMailOffset, strFileName);
 						// Add throws on a duplicate mail ID. The inner catch then logs it and
 						// skips the handler call for that mail.
 						m_objAllMails.Add(mailManipulator.m_objMail.m_objMailID.m_strMailID, mboxMailInfo);
@@ -231,67 +225,67 @@ namespace TORTEZA.MboxEngine
 								mailManipulator.m_objMail.ReceivedDateTime = mailManipulator.m_objMail.SentOn;
 							}
 							mailFoundHandler(mailManipulator.m_objMail);
-							m_uiSuccessMailCnt = m_uiSuccessMailCnt + 1;
+							m_uiSuccessMailCnt++;
 							if (!string.IsNullOrEmpty(mailManipulator.m_objMail.m_strEMLFilePath) && File.Exists(mailManipulator.m_objMail.m_strEMLFilePath))
 							{
 								try
 								{
 									File.Delete(mailManipulator.m_objMail.m_strEMLFilePath);
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									m_objHelperClass.m_objLogFile.Error(ex2.Message + "\n" + ex2.StackTrace);
+									m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
 								}
 							}
 						}
 						// The percentage is taken from this mail's end offset within the current
 						// source file.
-						num2 = m_objHelperClass.CalculatePercentage(ref mboxMailInfo.m_lEndMailOffset);
-						if (num2 < 0)
+						ipercnt = m_objHelperClass.CalculatePercentage(ref mboxMailInfo.m_lEndMailOffset);
+						if (ipercnt < 0)
 						{
-							num2 = 0;
+							ipercnt = 0;
 						}
 						if (LstFiles != null && LstFiles.Count > 0)
 						{
 							// With several files, each file contributes its share. For example,
 							// with 4 files, 60% of one file counts as 15%.
-							num2 /= LstFiles.Count;
+							ipercnt /= LstFiles.Count;
 						}
-						if (num2 <= 100 && num2 > 0)
+						if (ipercnt <= 100 && ipercnt > 0)
 						{
 							if (LstFiles != null && LstFiles.Count > 0)
 							{
 								if (m_objHelperClass.m_strSourceFilePath.Equals((string)LstFiles[0], StringComparison.OrdinalIgnoreCase))
 								{
-									m_iPercentage = num2;
+									m_iPercentage = ipercnt;
 									percentageHandler?.Invoke(m_iPercentage);
 								}
-								else if (!m_objHelperClass.m_strSourceFilePath.Equals((string)LstFiles[0], StringComparison.OrdinalIgnoreCase) && num2 > 0 && m_iPrevPercentage < num2)
+								else if (!m_objHelperClass.m_strSourceFilePath.Equals((string)LstFiles[0], StringComparison.OrdinalIgnoreCase) && ipercnt > 0 && m_iPrevPercentage < ipercnt)
 								{
 									// For files after the first, only the gain since the last
 									// report is added to the running total.
-									m_iPercentage += num2 - m_iPrevPercentage;
+									m_iPercentage += ipercnt - m_iPrevPercentage;
 									percentageHandler?.Invoke(m_iPercentage);
 								}
 							}
-							else if (m_iPercentage < num2)
+							else if (m_iPercentage < ipercnt)
 							{
-								m_iPercentage = num2;
+								m_iPercentage = ipercnt;
 								percentageHandler?.Invoke(m_iPercentage);
 							}
-							m_iPrevPercentage = num2;
+							m_iPrevPercentage = ipercnt;
 						}
-						num = (short)(num + 1);
+						iGCCollect++;
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						m_objHelperClass.m_objLogFile.Error(ex3.Message + "\n" + ex3.StackTrace);
+						m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				m_objHelperClass.m_objLogFile.Error(ex4.Message + "\n" + ex4.StackTrace);
+				m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
 			}
 			finally
 			{
