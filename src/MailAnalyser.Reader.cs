@@ -844,28 +844,8 @@ namespace TORTEZA.MboxEngine
         //Legacy Event
         public event CalendarFound eventCalendarFound
         {
-            add
-            {
-                CalendarFound current = calendarFoundHandler;
-                CalendarFound previous;
-                do
-                {
-                    previous = current;
-                    CalendarFound combined = (CalendarFound)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref calendarFoundHandler, combined, previous);
-                } while (current != previous);
-            }
-            remove
-            {
-                CalendarFound current = calendarFoundHandler;
-                CalendarFound previous;
-                do
-                {
-                    previous = current;
-                    CalendarFound reduced = (CalendarFound)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref calendarFoundHandler, reduced, previous);
-                } while (current != previous);
-            }
+            add { calendarFoundHandler += value; }
+            remove { calendarFoundHandler -= value; }
         }
         #endregion Events
     }
