@@ -66,11 +66,11 @@ namespace TORTEZA.MboxEngine
                     lEndMailOffset = lStartSearchOffset;
                     bFromPresentInStartMail = false;
 
-                    bool lMailHaveStartMarker = false;
+                    bool bMailHaveStartMarker = false;
                     // Scan forward from the mail's start offset in 1 MB reads. The loop needs at
                     // least 11 bytes left in the file, which matches the 12-byte lookahead the
                     // marker checks use near the end of each buffer.
-                    while (lEndMailOffset + 11 <= lFileSize && !this.m_bStopProcess && !lMailHaveStartMarker)
+                    while (lEndMailOffset + 11 <= lFileSize && !this.m_bStopProcess && !bMailHaveStartMarker)
                     {
                         if (objFile.ReadData(out arrFileBytes, (ulong)lEndMailOffset, (uint)nDefaultReadDataSize))
                         {
@@ -157,7 +157,7 @@ namespace TORTEZA.MboxEngine
 
                     // No confirmed boundary was found before end of file. The mail is taken to run
                     // from its start offset to the end of the file.
-                    if (lStartSearchOffset < lFileSize && !lMailHaveStartMarker)
+                    if (lStartSearchOffset < lFileSize && !bMailHaveStartMarker)
                     {
                         objMailInfo = new MboxMailInfo();
                         objMailInfo.m_lStartMailOffset = lStartSearchOffset;
@@ -411,7 +411,6 @@ namespace TORTEZA.MboxEngine
                 m_objFolder.m_strMailboxName = m_objMailbox.m_strMailboxName;
                 m_objFolder.m_FolderType = FolderType.eRegularFolder;
                 m_objFolder.m_parentFolderID = p_objFolder.ParentId;
-                var folder = p_objFolder;
                 if (m_objScanType == ScanType.eAdVanceScan)
                 {
                     FolderObject objFldr = new FolderObject(m_objFolder);
@@ -428,9 +427,9 @@ namespace TORTEZA.MboxEngine
                 Usingfoldermode = true;
                 if (!Foldermodefileadded.ContainsKey(m_objFolder.m_folderPath))
                 {
-                    Foldermodefileadded.Add(m_objFolder.m_folderPath, folder);
-                    if (!AddedFileList.ContainsKey(folder.Id))
-                        AddedFileList.Add(folder.Id, m_objFolder.m_folderPath);
+                    Foldermodefileadded.Add(m_objFolder.m_folderPath, p_objFolder);
+                    if (!AddedFileList.ContainsKey(p_objFolder.Id))
+                        AddedFileList.Add(p_objFolder.Id, m_objFolder.m_folderPath);
                 }
                 // HasFolder is cleared before loading so that only what GetFolderItems sets is
                 // tested afterwards.
@@ -466,11 +465,10 @@ namespace TORTEZA.MboxEngine
         /// </summary>
         bool RaiseMailBoxFoundEvent(string FileName, bool flag)
         {
-            string fileName = FileName;
-            if (string.IsNullOrEmpty(fileName))
+            if (string.IsNullOrEmpty(FileName))
                 return false;
             CurrentFilePath = FileName;
-            string strName = Path.GetFileName(fileName);
+            string strName = Path.GetFileName(FileName);
             if (string.IsNullOrEmpty(strName))
                 return false;
 
@@ -591,9 +589,9 @@ namespace TORTEZA.MboxEngine
             long lStartMailOffset = -1;
             long lEndMailOffset = -1;
             long lEndSearchOffset = -1;
-            string strHass = string.Empty;
+            string strHash = string.Empty;
             MboxMailInfo objMailBoxInfo = null;
-            int hoy = 0;
+            int nSearchBytesUsed = 0;
             bool bStartMarkerFound = false;
             ThreadParams objNewThreadParam = null;
             try
@@ -616,7 +614,7 @@ namespace TORTEZA.MboxEngine
                         // the rest of the chunk.
                         if (lStartOffset == 0)
                         {
-                            if (IsMBOXStartMarkerFound(ref arrFileBytes, ref hoy))
+                            if (IsMBOXStartMarkerFound(ref arrFileBytes, ref nSearchBytesUsed))
                                 bStartMarkerFound = true;
                         }
                         for (int i32Count = 0; i32Count < arrFileBytes.Length; i32Count++, lStartOffset++)
@@ -716,8 +714,8 @@ namespace TORTEZA.MboxEngine
                     lStartOffset = lStartMailOffset;
                     bFromPresentInStartMail = false;
 
-                    bool lMailHaveStartMarker = false;
-                    while (lStartOffset + 11 <= objThreadParams.m_lEndChunk && !m_bStopProcess && !lMailHaveStartMarker)
+                    bool bMailHaveStartMarker = false;
+                    while (lStartOffset + 11 <= objThreadParams.m_lEndChunk && !m_bStopProcess && !bMailHaveStartMarker)
                     {
                         if ((lStartOffset - 10) > 0)
                             lStartOffset -= 10;
@@ -786,7 +784,7 @@ namespace TORTEZA.MboxEngine
 
                     // No later boundary was confirmed, so the mail is queued to run to the end of
                     // the whole file, not just to the end of the chunk.
-                    if (lStartMailOffset < objThreadParams.m_lTotalFileSize && !lMailHaveStartMarker)
+                    if (lStartMailOffset < objThreadParams.m_lTotalFileSize && !bMailHaveStartMarker)
                     {
                         objMailBoxInfo = new MboxMailInfo();
                         objMailBoxInfo.m_lStartMailOffset = lStartMailOffset;
@@ -957,8 +955,8 @@ namespace TORTEZA.MboxEngine
                     lStartOffset = lStartMailOffset;
                     bFromPresentInStartMail = false;
 
-                    bool lMailHaveStartMarker = false;
-                    while (lStartOffset + 11 <= objThreadParams.m_lEndChunk && !m_bStopProcess && !lMailHaveStartMarker)
+                    bool bMailHaveStartMarker = false;
+                    while (lStartOffset + 11 <= objThreadParams.m_lEndChunk && !m_bStopProcess && !bMailHaveStartMarker)
                     {
                         if ((lStartOffset - 10) > 0)
                             lStartOffset -= 10;
@@ -1018,7 +1016,7 @@ namespace TORTEZA.MboxEngine
                         }
                     }
 
-                    if (lStartMailOffset < objThreadParams.m_lTotalFileSize && !lMailHaveStartMarker)
+                    if (lStartMailOffset < objThreadParams.m_lTotalFileSize && !bMailHaveStartMarker)
                     {
                         objMailBoxInfo = new MboxMailInfo();
                         objMailBoxInfo.m_lStartMailOffset = lStartMailOffset;
