@@ -132,9 +132,7 @@ namespace TORTEZA.MboxEngine
                         // A directory already known through its mailbox file reuses that folder's
                         // Id, so its children hang under the mailbox folder instead of a
                         // duplicate.
-                        FolderInfo tempFolderInfo = (FolderInfo)FolderAdded[Key];
-                        objFolderInfo2 = new FolderInfo();
-                        objFolderInfo2 = tempFolderInfo;
+                        objFolderInfo2 = (FolderInfo)FolderAdded[Key];
                         if (objFolderInfo2 != null)
                             IsMbox = IterateFolder(strItem, objFolderInfo2.Id);
                         else
@@ -1007,14 +1005,14 @@ namespace TORTEZA.MboxEngine
                     }
                     if (CFileReadobj.ContainsKey(p_objMailInfo.m_objMail_ID.m_objFolderID.m_objMailboxId.m_strMailboxID))
                     {
-                        objFileRead = (CFile)(CFileReadobj[p_objMailInfo.m_objMail_ID.m_objFolderID.m_objMailboxId.m_strMailboxID]);
+                        objFileRead = CFileReadobj[p_objMailInfo.m_objMail_ID.m_objFolderID.m_objMailboxId.m_strMailboxID];
                     }
                 }
                 else 
                 {
                   if (CFileReadobj.ContainsKey(ClikcedFolderParent))
                   {
-                      objFileRead = (CFile)(CFileReadobj[ClikcedFolderParent]);
+                      objFileRead = CFileReadobj[ClikcedFolderParent];
                   }
                 }
                 //Opening file
@@ -1027,13 +1025,13 @@ namespace TORTEZA.MboxEngine
                 try
                 {
                     //Writing Data to perticular offset
-                    string outObject = p_strDstPath + eFilename;
+                    string strEMLPath = p_strDstPath + eFilename;
                     // The size is cast to uint, so it must fit in 32 bits.
-                    if (writeDataToFile(objFileRead, p_objMailInfo.m_lStartMailOffset, (uint)p_objMailInfo.m_lSize, outObject))
+                    if (writeDataToFile(objFileRead, p_objMailInfo.m_lStartMailOffset, (uint)p_objMailInfo.m_lSize, strEMLPath))
                     {
                         if (objFileRead.CloseFile())
                             objFileRead.Dispose();                        
-                        p_objMailInfo.m_strEmlPath = (p_strDstPath + eFilename);
+                        p_objMailInfo.m_strEmlPath = strEMLPath;
                     }
                     else
                     {
