@@ -294,7 +294,7 @@ namespace TORTEZA.MboxEngine
                                                 {
                                                     try
                                                     {
-                                                        string Go = string.Empty;
+                                                        string strGmailLabels = string.Empty;
                                                         // The raw header text gets a trailing CRLF so
                                                         // MimeKit sees the header block as ended, and is
                                                         // parsed only to read the unfolded X-Gmail-Labels
@@ -306,26 +306,24 @@ namespace TORTEZA.MboxEngine
                                                             {
                                                                 if (item.Field == "X-Gmail-Labels")
                                                                 {
-                                                                    Go = item.Value;
+                                                                    strGmailLabels = item.Value;
                                                                     break;
                                                                 }
                                                             }
                                                         }
                                                         // Input is a comma delimited string; commas inside quotes are kept.
                                                         string pattern = @",(?=(?:[^""]*""[^""]*"")*[^""]*$)";
-                                                        // The 1st argument is the string to split.
-                                                        string comma_input = Go;
                                                         // Now split the string
-                                                        string[] result = Regex.Split(comma_input, pattern);
+                                                        string[] result = Regex.Split(strGmailLabels, pattern);
                                                         // Iterate over the parts
                                                         foreach (string s in result)
                                                         {
                                                             // Removes leftover tabs and line breaks from header
                                                             // folding, which would otherwise become part of
                                                             // folder names.
-                                                            string Test1 = Regex.Replace(s, @"\t|\n|\r", "");
+                                                            string path = Regex.Replace(s, @"\t|\n|\r", "");
                                                             //converts the triple slashes to double for succesfully creating the folder
-                                                            Test1 = Test1.Replace("///", "//");
+                                                            path = path.Replace("///", "//");
 
                                                             // These counts are only written to the log when the
                                                             // thread ends.
@@ -336,22 +334,18 @@ namespace TORTEZA.MboxEngine
                                                                 if (s.Contains("test13")) test13++;
                                                             }
                                                             if (s.StartsWith("\""))
-                                                                Test1 = Test1.Replace("\"", "");
+                                                                path = path.Replace("\"", "");
 
-                                                            // An empty char array trims white space, the same as
-                                                            // Trim() with no arguments.
-                                                            Test1 = Test1.TrimStart(Array.Empty<char>());
-                                                            Test1 = Test1.TrimEnd(Array.Empty<char>());
+                                                            path = path.TrimStart();
+                                                            path = path.TrimEnd();
 
-                                                            if (Test1 == null)
-                                                                Test1 = s;
+                                                            if (path == null)
+                                                                path = s;
 
                                                             m_objHelperClass.m_objLogFile.Error("Folder Names ==> :" + s + "\n\n");
                                                             // Depth within the current label path; 0 means the
                                                             // top level.
                                                             nestedfoldercount = 0;
-
-                                                            string path = Test1;
 
                                                             List<Mail> lstMail = new List<Mail>();
                                                             // A label with "/" (and no trailing "/") is made
@@ -361,11 +355,10 @@ namespace TORTEZA.MboxEngine
                                                             if (path.Contains("/") && !path.EndsWith("/"))
                                                             {
                                                                 string[] folderarr = path.Split(new char[] { '/' });
-                                                                foreach (string it in folderarr)
+                                                                foreach (string foldername in folderarr)
                                                                 {
                                                                     try
                                                                     {
-                                                                        string foldername = it;
                                                                         try
                                                                         {
                                                                             // Empty segments, as from "//", are skipped and
@@ -706,10 +699,10 @@ namespace TORTEZA.MboxEngine
                     // first run for a given path is kept.
                     if (Usingfoldermode)
                     {
-                        Dictionary<string, List<string>> testdict = new Dictionary<string, List<string>>(MailMappedFolderDict);
+                        Dictionary<string, List<string>> FolderDict = new Dictionary<string, List<string>>(MailMappedFolderDict);
                         if (!FolderMapping.ContainsKey(m_objHelperClass.GetSourceFilePath()))
                         {
-                            FolderMapping.Add(m_objHelperClass.GetSourceFilePath(), testdict);
+                            FolderMapping.Add(m_objHelperClass.GetSourceFilePath(), FolderDict);
                         }
                     }
                     // The open reader is stored under both the mailbox ID and the source path so
