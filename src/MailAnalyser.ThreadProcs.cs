@@ -31,7 +31,7 @@ namespace TORTEZA.MboxEngine
             long lFileSize = m_objHelperClass.GetFileSize();
             string strFileName = string.Empty;
             ThreadParams objThreadParam = (ThreadParams)p_objThreadParam;
-            int i = -1;
+            int ipercnt = -1;
             // One file handle serves this whole pass. It is kept open afterwards and registered in
             // CFileReadobj for later fetches.
             CFile cfileObj = new CFile(m_objHelperClass.GetSourceFilePath());
@@ -226,14 +226,14 @@ namespace TORTEZA.MboxEngine
 
                                 // Progress is derived from how far into the file this mail ends. A
                                 // negative result is clamped to 0.
-                                i = m_objHelperClass.CalculatePercentage(ref mailInfo.m_lEndMailOffset);
-                                if (i < 0)
-                                    i = 0;
+                                ipercnt = m_objHelperClass.CalculatePercentage(ref mailInfo.m_lEndMailOffset);
+                                if (ipercnt < 0)
+                                    ipercnt = 0;
 
                                 if (m_objScanType == ScanType.QUICK)
                                 {
                                     if (percentageHandler != null)
-                                        percentageHandler(i);
+                                        percentageHandler(ipercnt);
                                 }
                                 else
                                 {
@@ -241,9 +241,9 @@ namespace TORTEZA.MboxEngine
                                     // example, 60% through the second of 3 files gives 20 for that
                                     // file.
                                     if (LstFiles != null && LstFiles.Count > 0)
-                                        i = i / LstFiles.Count;
+                                        ipercnt = ipercnt / LstFiles.Count;
 
-                                    if (i <= 100 && i > 0)
+                                    if (ipercnt <= 100 && ipercnt > 0)
                                     {
                                         if (LstFiles != null && LstFiles.Count > 0)
                                         {
@@ -252,7 +252,7 @@ namespace TORTEZA.MboxEngine
                                             // so the total keeps rising across files.
                                             if (m_objHelperClass.m_strSourceFilePath.Equals((string)LstFiles[0], StringComparison.OrdinalIgnoreCase))
                                             {
-                                                m_iPercentage = i;
+                                                m_iPercentage = ipercnt;
                                                 if (percentageHandler != null)
                                                     percentageHandler(m_iPercentage);
                                             }
@@ -260,9 +260,9 @@ namespace TORTEZA.MboxEngine
                                             {
                                                 // For example, a previous value of 10 and a current
                                                 // value of 14 adds 4 to the running total.
-                                                if (i > 0 && m_iPrevPercentage < i)
+                                                if (ipercnt > 0 && m_iPrevPercentage < ipercnt)
                                                 {
-                                                    m_iPercentage += (i - m_iPrevPercentage);
+                                                    m_iPercentage += (ipercnt - m_iPrevPercentage);
                                                     if (percentageHandler != null)
                                                         percentageHandler(m_iPercentage);
                                                 }
@@ -273,14 +273,14 @@ namespace TORTEZA.MboxEngine
                                             // With a single file, progress only moves forward.
                                             // Smaller values from out-of-order queue items are
                                             // ignored.
-                                            if (m_iPercentage < i)
+                                            if (m_iPercentage < ipercnt)
                                             {
-                                                m_iPercentage = i;
+                                                m_iPercentage = ipercnt;
                                                 if (percentageHandler != null)
                                                     percentageHandler(m_iPercentage);
                                             }
                                         }
-                                        m_iPrevPercentage = i;
+                                        m_iPrevPercentage = ipercnt;
                                     }
                                 }
 
@@ -394,7 +394,7 @@ namespace TORTEZA.MboxEngine
                         }
                         else
                         {
-                            p_objFile.ReadData(out buffer, (UInt64)lreadOffset, (uint)4194304);
+                            p_objFile.ReadData(out buffer, (UInt64)lreadOffset, 4194304);
                             MyFileStream.Write(buffer, 0, buffer.Length);
                         }
                         lsizeLeft -= 4194304;
@@ -493,7 +493,7 @@ namespace TORTEZA.MboxEngine
                         {
                             // Progress comes before item i is handled. For example, i = 3 of 10
                             // gives 30. Values of 0 and 100 are not sent from here.
-                            m_iPercentage = (int)((i * 100) / objGetMailListParams.m_objMailIds.Length);
+                            m_iPercentage = (i * 100) / objGetMailListParams.m_objMailIds.Length;
                             if (m_iPercentage > 0 && m_iPercentage < 100)
                                 percentageHandler(m_iPercentage);
                         }
@@ -631,7 +631,7 @@ namespace TORTEZA.MboxEngine
                             // Progress is based on all scanned mails, not just those in this
                             // folder, so it can grow while nothing is reported. Here, 100 is
                             // allowed.
-                            m_iPercentage = (int)((i * 100) / m_objAllMails.Count);
+                            m_iPercentage = (i * 100) / m_objAllMails.Count;
                             if (m_iPercentage > 0 && m_iPercentage <= 100)
                                 percentageHandler(m_iPercentage);
                         }
@@ -805,7 +805,7 @@ namespace TORTEZA.MboxEngine
                         try
                         {
                             // For example, i = 1 of 4 gives 25. Values of 0 and 100 are not sent.
-                            m_iPercentage = (int)((i * 100) / objGetAttachmentsFromIdsParams.m_objAttachmentIds.Length);
+                            m_iPercentage = (i * 100) / objGetAttachmentsFromIdsParams.m_objAttachmentIds.Length;
                             if (m_iPercentage > 0 && m_iPercentage < 100)
                                 percentageHandler(m_iPercentage);
                         }
