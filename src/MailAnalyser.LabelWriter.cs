@@ -193,7 +193,7 @@ namespace TORTEZA.MboxEngine
                                                 Senton = objMailManipulator.m_objMail.SentOn = DateTime.Parse(result1);
 
                                             }
-                                            else if (objMailManipulator.m_objMail.SentOn.ToShortDateString().ToString() == DateTime.Today.ToShortDateString().ToString() || objMailManipulator.m_objMail.SentOn.ToShortDateString().ToString() == DateTime.MinValue.ToShortDateString().ToString())
+                                            else if (objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.Today.ToShortDateString() || objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.MinValue.ToShortDateString())
                                             {
                                                 Senton = UpdateDatetimeofMail(strCompleteFilePathToWrite_);
                                                 //assigns the updated datetime to the sent part

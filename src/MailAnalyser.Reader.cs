@@ -155,17 +155,17 @@ namespace TORTEZA.MboxEngine
                         //Do operation on thread pool
                         ThreadPool.QueueUserWorkItem(
                         new WaitCallback(ThreadProcSearchMails), m_objThreadParams[0]);
-                        ThreadParams tWrite = new ThreadParams();
-                        tWrite.m_doneEvent = new ManualResetEvent(false);
+                        ThreadParams objWriteThreadParam = new ThreadParams();
+                        objWriteThreadParam.m_doneEvent = new ManualResetEvent(false);
                         // thread for Write Mails In Q and convert to EML
                         ThreadPool.QueueUserWorkItem(
-                        new WaitCallback(ThreadProcWriteAllMailsInQ), tWrite);
+                        new WaitCallback(ThreadProcWriteAllMailsInQ), objWriteThreadParam);
                         // wait for all threads in pool.
                         foreach (ThreadParams objThreadParam in m_objThreadParams)
                         {
                             objThreadParam.m_doneEvent.WaitOne();
                         }
-                        tWrite.m_doneEvent.WaitOne();
+                        objWriteThreadParam.m_doneEvent.WaitOne();
 
                         if (folderItemsCompletedHandler != null)
                         {
@@ -224,38 +224,38 @@ namespace TORTEZA.MboxEngine
             m_objQOptimizationEvent = new ManualResetEvent(false);
             try
             {
-                long partialOperand = totalFileSize / p_objScanParams.m_iNumOfThreadsInPool;
+                long lChunkSize = totalFileSize / p_objScanParams.m_iNumOfThreadsInPool;
                 long startChunk = 0;
                 //
                 m_objThreadParams = new ThreadParams[p_objScanParams.m_iNumOfThreadsInPool];
-                for (int progressIterator = 0;
-                     progressIterator < p_objScanParams.m_iNumOfThreadsInPool;
-                     progressIterator++)
+                for (int iThread = 0;
+                     iThread < p_objScanParams.m_iNumOfThreadsInPool;
+                     iThread++)
                 {
                     // create local tracker object
-                    m_objThreadParams[progressIterator] = new ThreadParams();
-                    m_objThreadParams[progressIterator].m_iThreadContext = progressIterator;
-                    m_objThreadParams[progressIterator].m_lTotalFileSize = totalFileSize;
-                    m_objThreadParams[progressIterator].m_lStartChunk = startChunk;
-                    m_objThreadParams[progressIterator].m_lEndChunk = startChunk + partialOperand;
-                    m_objThreadParams[progressIterator].m_doneEvent = new ManualResetEvent(false);
+                    m_objThreadParams[iThread] = new ThreadParams();
+                    m_objThreadParams[iThread].m_iThreadContext = iThread;
+                    m_objThreadParams[iThread].m_lTotalFileSize = totalFileSize;
+                    m_objThreadParams[iThread].m_lStartChunk = startChunk;
+                    m_objThreadParams[iThread].m_lEndChunk = startChunk + lChunkSize;
+                    m_objThreadParams[iThread].m_doneEvent = new ManualResetEvent(false);
 
                     //Do operation on thread pool
                     ThreadPool.QueueUserWorkItem(
-                    new WaitCallback(ThreadProcSearchMails), m_objThreadParams[progressIterator]);
-                    startChunk = startChunk + partialOperand;
+                    new WaitCallback(ThreadProcSearchMails), m_objThreadParams[iThread]);
+                    startChunk = startChunk + lChunkSize;
                 }
-                ThreadParams tWrite = new ThreadParams();
-                tWrite.m_doneEvent = new ManualResetEvent(false);
+                ThreadParams objWriteThreadParam = new ThreadParams();
+                objWriteThreadParam.m_doneEvent = new ManualResetEvent(false);
                 // thread for Write Mails In Q
                 ThreadPool.QueueUserWorkItem(
-                new WaitCallback(ThreadProcWriteAllMailsInQ), tWrite);
+                new WaitCallback(ThreadProcWriteAllMailsInQ), objWriteThreadParam);
                 // wait for all threads in pool.
                 foreach (ThreadParams objThreadParam in m_objThreadParams)
                 {
                     objThreadParam.m_doneEvent.WaitOne();
                 }
-                tWrite.m_doneEvent.WaitOne();
+                objWriteThreadParam.m_doneEvent.WaitOne();
 
                 if (percentageHandler != null)
                     percentageHandler(100);
@@ -343,25 +343,24 @@ namespace TORTEZA.MboxEngine
                 }
                 if (SaveEMLFile(ref strDestinationPath, ref msgInfo) == true)
                 {
-                    MailManipulator objMail = new MailManipulator();
-                    objMail.eGetAttachment += m_objMailManipulator_eGetAttachment;
-                    objMail.m_objMail = new Mail();
-                    objMail.m_objMail.m_strEMLFilePath = msgInfo.m_strEmlPath;
-                    objMail.m_objMail.m_objMailID = msgInfo.m_objMail_ID;
+                    MailManipulator objMailManipulator = new MailManipulator();
+                    objMailManipulator.eGetAttachment += m_objMailManipulator_eGetAttachment;
+                    objMailManipulator.m_objMail = new Mail();
+                    objMailManipulator.m_objMail.m_strEMLFilePath = msgInfo.m_strEmlPath;
+                    objMailManipulator.m_objMail.m_objMailID = msgInfo.m_objMail_ID;
 
-                    objMail.m_objMail.m_strFolderPath = m_objFolder.m_folderPath;
-                    objMail.m_objMail.m_objMailID.m_objFolderID = p_objMailId.m_objFolderID;
-                    objMail.MailHeaderPropertiesMappingUsingChilkat(msgInfo.m_strEmlPath, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath());
-                    if (objMail.m_objMail.SentOn.ToShortDateString().ToString() == DateTime.MinValue.ToShortDateString().ToString())
+                    objMailManipulator.m_objMail.m_strFolderPath = m_objFolder.m_folderPath;
+                    objMailManipulator.m_objMail.m_objMailID.m_objFolderID = p_objMailId.m_objFolderID;
+                    objMailManipulator.MailHeaderPropertiesMappingUsingChilkat(msgInfo.m_strEmlPath, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath());
+                    if (objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.MinValue.ToShortDateString())
                     {
-                        DateTime dat = UpdateDatetimeofMail(msgInfo.m_strEmlPath);
-                        objMail.m_objMail.SentOn = dat;
+                        objMailManipulator.m_objMail.SentOn = UpdateDatetimeofMail(msgInfo.m_strEmlPath);
                     }
 
-                    objMail.m_objMail.m_objIPMClassType = IPMClassType.EN_EMAIL;
-                    objMail.eGetAttachment -= m_objMailManipulator_eGetAttachment;
-                    objMail.convertEmailItemToEml(ref objMail.m_objMail, msgInfo.m_strEmlPath, m_objFolder.m_folderPath);
-                    return objMail.m_objMail;
+                    objMailManipulator.m_objMail.m_objIPMClassType = IPMClassType.EN_EMAIL;
+                    objMailManipulator.eGetAttachment -= m_objMailManipulator_eGetAttachment;
+                    objMailManipulator.convertEmailItemToEml(ref objMailManipulator.m_objMail, msgInfo.m_strEmlPath, m_objFolder.m_folderPath);
+                    return objMailManipulator.m_objMail;
                 }
                 else
                     return null;
@@ -431,11 +430,11 @@ namespace TORTEZA.MboxEngine
                 }
                 if (SaveEMLFile(ref strDestinationPath, ref msgInfo) == true)
                 {
-                    MailManipulator objMail = new MailManipulator();
+                    MailManipulator objMailManipulator = new MailManipulator();
 
-                    objMail.eGetAttachment += m_objMailManipulator_eGetAttachment;
-                    Attachment att = objMail.GetAttachmentUsingChilkat(msgInfo.m_strEmlPath, p_objAttachmentId, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath());
-                    objMail.eGetAttachment -= m_objMailManipulator_eGetAttachment;
+                    objMailManipulator.eGetAttachment += m_objMailManipulator_eGetAttachment;
+                    Attachment att = objMailManipulator.GetAttachmentUsingChilkat(msgInfo.m_strEmlPath, p_objAttachmentId, m_objFolder.m_folderPath, m_objHelperClass.GetDestinationPath());
+                    objMailManipulator.eGetAttachment -= m_objMailManipulator_eGetAttachment;
                     return att;
                 }
                 else
@@ -524,8 +523,7 @@ namespace TORTEZA.MboxEngine
         {
             // reset Count variables 
             ResetCountVariables();
-            GetAttachmentsFromIdsParams objGetAttchmtFromIndx;
-            objGetAttchmtFromIndx = default(GetAttachmentsFromIdsParams);
+            GetAttachmentsFromIdsParams objGetAttchmtFromIndx = default(GetAttachmentsFromIdsParams);
             ThreadParams objThreadParam = new ThreadParams();
             objThreadParam.m_doneEvent = new ManualResetEvent(false);
             objGetAttchmtFromIndx.m_objThreadParam = objThreadParam;
@@ -702,11 +700,11 @@ namespace TORTEZA.MboxEngine
             {
                 if (CFileReadobj != null && CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID) == false)
                 {
-                    CFile f = new CFile(m_objHelperClass.GetSourceFilePath());
+                    CFile objCFile = new CFile(m_objHelperClass.GetSourceFilePath());
                     if (CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID) == false)
-                        CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, f);
+                        CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, objCFile);
                     if (CFileReadobj.ContainsKey(m_objHelperClass.GetSourceFilePath()) == false)
-                        CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), f);
+                        CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), objCFile);
                 }
 
             }

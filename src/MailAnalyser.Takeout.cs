@@ -161,7 +161,7 @@ namespace TORTEZA.MboxEngine
                     Senton = DateTime.Parse(datetiemvalue);
                     f_objMailManipulator.m_objMail.SentOn = Senton;
                 }
-                else if (f_objMailManipulator.m_objMail.SentOn.ToShortDateString().ToString() == DateTime.Today.ToShortDateString().ToString() || f_objMailManipulator.m_objMail.SentOn.ToShortDateString().ToString() == DateTime.MinValue.ToShortDateString().ToString())
+                else if (f_objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.Today.ToShortDateString() || f_objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.MinValue.ToShortDateString())
                 {
 
                     //'change date time
