@@ -197,7 +197,7 @@ namespace TORTEZA.MboxEngine
         {
             try
             {
-                CFile m_CFileRead = null;
+                CFile objCFileRead = null;
                 int i = 0;
 
                 // A file chosen for this mailbox takes precedence. Otherwise the path is the
@@ -206,15 +206,15 @@ namespace TORTEZA.MboxEngine
                     CurrentFilePath = SelectedFile[p_objFolderId.m_objMailboxId.m_strMailboxID];
                 else
                 {
-                    var fold = LstFolders.OfType<FolderInfo>().ToList();
+                    var lstFolderInfo = LstFolders.OfType<FolderInfo>().ToList();
                     var targetFolderId = p_objFolderId.m_strFolderID.ToString();
-                    CurrentFilePath = fold.Where(f => f.Id == targetFolderId)
+                    CurrentFilePath = lstFolderInfo.Where(f => f.Id == targetFolderId)
                                     .Select(f => f.Path)
                                     .FirstOrDefault();
                     ClikcedFolderParent = CurrentFilePath;
                 }
 
-                List<string> folder = null;
+                List<string> lstMailOffsets = null;
                 MailManipulator objItem = new MailManipulator();
                 #region newclassload
 
@@ -236,12 +236,12 @@ namespace TORTEZA.MboxEngine
                 // exists. They fall through to processFolderParams below.
                 if (MailMappedFolderDict.ContainsKey(p_objFolderId.m_strFolderID) && !NonTakeOutFile.Contains(p_objFolderId.m_strFolderID))
                 {
-                    folder = MailMappedFolderDict[p_objFolderId.m_strFolderID];
+                    lstMailOffsets = MailMappedFolderDict[p_objFolderId.m_strFolderID];
                 }
 
-                if (folder != null)
+                if (lstMailOffsets != null)
                 {
-                    m_objHelperClass.m_objLogFile.Error("Selected folder count ==>" + folder.Count.ToString());
+                    m_objHelperClass.m_objLogFile.Error("Selected folder count ==>" + lstMailOffsets.Count.ToString());
                     if (p_objFolderId.m_strFolderID != null)
                         m_objHelperClass.m_objLogFile.Error("Selected folder ID ==>" + p_objFolderId.m_strFolderID);
                 }
@@ -250,13 +250,13 @@ namespace TORTEZA.MboxEngine
 
 
 
-                if (folder != null)
+                if (lstMailOffsets != null)
                 {
                     // Reset per folder, because the count reported by GetFolderItems covers only
                     // this folder.
                     m_uiSuccessMailCnt = 0;
 
-                    foreach (var key in folder)
+                    foreach (var key in lstMailOffsets)
                     { 
                     // Each entry holds two comma-separated numbers, both parsed as long and passed
                     // to writeDataToFile as the message's position in the archive. The first one
@@ -274,28 +274,28 @@ namespace TORTEZA.MboxEngine
                             if (CFileReadobj != null && !CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID))
                             {
                                 var path = m_objHelperClass.GetSourceFilePath();
-                                m_CFileRead = new CFile(path);
+                                objCFileRead = new CFile(path);
                                 if (!CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID))
-                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, m_CFileRead);
+                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, objCFileRead);
                                 if (!CFileReadobj.ContainsKey(m_objHelperClass.GetSourceFilePath()))
-                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), m_CFileRead);
+                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), objCFileRead);
                             }
                             else if (CurrentFilePath != null && CFileReadobj.ContainsKey(CurrentFilePath))
                             {
-                                m_CFileRead = CFileReadobj[CurrentFilePath];
+                                objCFileRead = CFileReadobj[CurrentFilePath];
                                 m_objHelperClass.m_strSourceFilePath = CurrentFilePath;
                             }
                             else
                             {
                                 m_objHelperClass.m_strSourceFilePath = ClikcedFolderParent;
-                                CFile a = new CFile(m_objHelperClass.GetSourceFilePath());
+                                CFile objCFile = new CFile(m_objHelperClass.GetSourceFilePath());
                                 if (!CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID))
-                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, a);
+                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, objCFile);
                                 if (!CFileReadobj.ContainsKey(m_objHelperClass.GetSourceFilePath()))
-                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), a);
+                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), objCFile);
                                 if (CFileReadobj.ContainsKey(ClikcedFolderParent))
                                 {
-                                    m_CFileRead = CFileReadobj[ClikcedFolderParent];
+                                    objCFileRead = CFileReadobj[ClikcedFolderParent];
                                 }
                             }
                        }
@@ -303,30 +303,30 @@ namespace TORTEZA.MboxEngine
                         {
                             if (CFileReadobj.ContainsKey(ClikcedFolderParent))
                             {
-                                m_CFileRead = CFileReadobj[ClikcedFolderParent];
+                                objCFileRead = CFileReadobj[ClikcedFolderParent];
                                 m_objHelperClass.m_strSourceFilePath = ClikcedFolderParent;
                             }
                             else
                             {
                                 m_objHelperClass.m_strSourceFilePath = ClikcedFolderParent;
-                                CFile a = new CFile(m_objHelperClass.GetSourceFilePath());
+                                CFile objCFile = new CFile(m_objHelperClass.GetSourceFilePath());
                                 if (!CFileReadobj.ContainsKey(m_objMailbox.m_objMailboxID.m_strMailboxID))
-                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, a);
+                                    CFileReadobj.Add(m_objMailbox.m_objMailboxID.m_strMailboxID, objCFile);
                                 if (!CFileReadobj.ContainsKey(m_objHelperClass.GetSourceFilePath()))
-                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), a);
+                                    CFileReadobj.Add(m_objHelperClass.GetSourceFilePath(), objCFile);
                                 if (CFileReadobj.ContainsKey(ClikcedFolderParent))
                                 {
-                                    m_CFileRead = CFileReadobj[ClikcedFolderParent];
+                                    objCFileRead = CFileReadobj[ClikcedFolderParent];
                                 }
                             }
                         }
                         // The cached reader is opened before every message, because
                         // writeDataToFile reads through it.
-                        m_CFileRead.OpenFile();
+                        objCFileRead.OpenFile();
                         objItem.m_objMail = null;
                         // The mail is built and reported only when the slice was written to the
                         // temp file.
-                        if (writeDataToFile(m_CFileRead, long.Parse(subStrings[0]), long.Parse(subStrings[1]), TempFile))
+                        if (writeDataToFile(objCFileRead, long.Parse(subStrings[0]), long.Parse(subStrings[1]), TempFile))
                         {
                             #region mapping
                             objItem.m_objMail = new Mail();
@@ -338,19 +338,19 @@ namespace TORTEZA.MboxEngine
                                     // In a full scan the id is source path + "*" + reader guid +
                                     // "_" + offset, with no random part, so one message gets the
                                     // same id on every full scan.
-                                    objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_objHelperClass.m_strSourceFilePath + "*" + m_ReaderGuid.ToString() + "_" + subStrings[0].ToString();
+                                    objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_objHelperClass.m_strSourceFilePath + "*" + m_ReaderGuid.ToString() + "_" + subStrings[0];
                                 }
                                 else
                                 {
                                     // In other scans a new Guid is part of the id, so ids are not
                                     // repeatable between scans.
-                                    objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_objHelperClass.m_strSourceFilePath + "*" + m_ReaderGuid.ToString() + Guid.NewGuid().ToString() + subStrings[0].ToString();
+                                    objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_objHelperClass.m_strSourceFilePath + "*" + m_ReaderGuid.ToString() + Guid.NewGuid().ToString() + subStrings[0];
                                 }
                             }
                             else
                             {
                                 // Without a file list the id is just reader guid + "_" + offset.
-                                objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_ReaderGuid.ToString() + "_" + subStrings[0].ToString();
+                                objItem.m_objMail.m_objMailID.m_strGenericID = objItem.m_objMail.m_objMailID.m_strMailID = m_ReaderGuid.ToString() + "_" + subStrings[0];
                             }
                             objItem.m_objMail.m_objMailID.m_objFolderID = p_objFolderId;
                             MailBee.Mime.MailMessage message = null;
@@ -455,16 +455,13 @@ namespace TORTEZA.MboxEngine
                         i++;
 
                         //for progress of complete scan - not using scan value 
-                        int DictionaryCount = folder.Count;
+                        int iOffsetCount = lstMailOffsets.Count;
 
                         // Progress is entries done over entries in the folder. For example, 3 of
                         // 12 gives 25.
-                        double Percentage = ((double)i / (double)DictionaryCount) * 100;
+                        double Percentage = ((double)i / (double)iOffsetCount) * 100;
 
-                        int iPercentage = Convert.ToInt32(Math.Round(Percentage, 0));
-
-
-                        int calcPercent = iPercentage;
+                        int calcPercent = Convert.ToInt32(Math.Round(Percentage, 0));
 
                         if (calcPercent < 0)
                             calcPercent = 0;
@@ -523,12 +520,12 @@ namespace TORTEZA.MboxEngine
 
                 // Folders without a mapped list, including NonTakeOutFile ones, go through
                 // processFolderParams with null params.
-                if (folder == null && NonTakeOutFile.Contains(p_objFolderId.m_strFolderID))
+                if (lstMailOffsets == null && NonTakeOutFile.Contains(p_objFolderId.m_strFolderID))
                 {
                     m_objHelperClass.m_objLogFile.Error("Hi -------> Inside ProcesswithNon-Takeoutfile");
                     processFolderParams(null, p_objFolderId);
                 }
-                else if (folder == null)
+                else if (lstMailOffsets == null)
                 {
                     processFolderParams(null, p_objFolderId);
                 }
@@ -653,10 +650,8 @@ namespace TORTEZA.MboxEngine
                         else if (input[i] == '=')
                         {
                             // get hex code
-                            string hexstr = input;
-
                             // "=XX" becomes the single byte with hex value XX.
-                            hexstr = hexstr.Substring(i + 1, 2);
+                            string hexstr = input.Substring(i + 1, 2);
                             int num = Convert.ToInt32(hexstr, 16);
                             byte character = Convert.ToByte(num);
                             bytes.Add(character);
@@ -792,9 +787,7 @@ namespace TORTEZA.MboxEngine
         /// </summary>
         public DateTime UpdateDatetimeofMail(string f_strEMLFileName)
         {
-            CFile l_objCFileRead = new CFile(f_strEMLFileName);
-            DateTime l_datetime_datetimeNew;
-            l_datetime_datetimeNew = new DateTime();
+            DateTime l_datetime = new DateTime();
 
             byte[] l_bytes = System.IO.File.ReadAllBytes(f_strEMLFileName);
             if (l_bytes[1] == 0x72
@@ -819,13 +812,13 @@ namespace TORTEZA.MboxEngine
 
                 // Uses chars 5 to 10, chars 12 to 19 and the last four chars. They are joined with
                 // commas and parsed by DateTime.Parse under the current culture.
-                string m_datestringmonthddmmmm = strDateTemp.Substring(5, 6);
-                string m_datestringyear = strDateTemp.Substring(strDateTemp.Length - 4, 4);
-                string m_datestringtime = strDateTemp.Substring(12, 8);
+                string strMonthDay = strDateTemp.Substring(5, 6);
+                string strYear = strDateTemp.Substring(strDateTemp.Length - 4, 4);
+                string strTime = strDateTemp.Substring(12, 8);
 
-                return l_datetime_datetimeNew = System.DateTime.Parse(m_datestringmonthddmmmm + "," + m_datestringyear + "," + m_datestringtime);
+                return System.DateTime.Parse(strMonthDay + "," + strYear + "," + strTime);
             }
-            return l_datetime_datetimeNew;
+            return l_datetime;
         }
     }
 }
