@@ -53,7 +53,7 @@ namespace TORTEZA.MboxEngine
 
             // Decode quoted-printable
             int i = 0;
-            List<byte> q = new List<byte>();
+            List<byte> bytes = new List<byte>();
             try
             {
                 while (i < input.Length)
@@ -71,16 +71,15 @@ namespace TORTEZA.MboxEngine
                     }
                     if (input[i] == '=')
                     {
-                        string u = input;
                         // Two hex digits follow '=', so "=3D" yields 0x3D and advances i by 3.
-                        u = u.Substring(i + 1, 2);
-                        int val = Convert.ToInt32(u, 16);
+                        string hexstr = input.Substring(i + 1, 2);
+                        int val = Convert.ToInt32(hexstr, 16);
                         byte b = Convert.ToByte(val);
-                        q.Add(b);
+                        bytes.Add(b);
                         i = i + 3;
                         continue;
                     }
-                    q.Add((byte)input[i]);
+                    bytes.Add((byte)input[i]);
                     i++;
                 }
             }
@@ -90,19 +89,19 @@ namespace TORTEZA.MboxEngine
                 // drops to the normal charset decode below using whatever was collected before the
                 // failure.
                 if (string.IsNullOrEmpty(bodycharset))
-                    return Encoding.UTF8.GetString(q.ToArray()); // Return UTF-8 encoded byte array
+                    return Encoding.UTF8.GetString(bytes.ToArray()); // Return UTF-8 encoded byte array
             }
             if (string.IsNullOrEmpty(bodycharset))
-                return Encoding.UTF8.GetString(q.ToArray()); // Return UTF-8 encoded byte array
+                return Encoding.UTF8.GetString(bytes.ToArray()); // Return UTF-8 encoded byte array
             else
             {
                 // The case-insensitive compare routes ISO-2022-JP bodies to the ISO-2022-JP decoder.
                 // Any other name goes to Encoding.GetEncoding, which throws for an unknown charset
                 // name.
                 if (String.Compare(bodycharset, "ISO-2022-JP", true) == 0)
-                    return Encoding.GetEncoding("ISO-2022-JP").GetString(q.ToArray()); //Return ISO-2022-JP encoded byte array
+                    return Encoding.GetEncoding("ISO-2022-JP").GetString(bytes.ToArray()); //Return ISO-2022-JP encoded byte array
                 else
-                    return Encoding.GetEncoding(bodycharset).GetString(q.ToArray());
+                    return Encoding.GetEncoding(bodycharset).GetString(bytes.ToArray());
             }
 
 
@@ -149,16 +148,16 @@ namespace TORTEZA.MboxEngine
                 // line, not one such as Resent-Date.
                 if (("\r\n" + f_objMailManipulator.m_objMail.TransportMessageHeader).Contains("\r\nDate: "))
                 {
-                    int val = ("\r\n" + f_objMailManipulator.m_objMail.TransportMessageHeader).IndexOf("\r\nDate: ") + "Date: ".Length;
+                    int index = ("\r\n" + f_objMailManipulator.m_objMail.TransportMessageHeader).IndexOf("\r\nDate: ") + "Date: ".Length;
 
-                    string v = f_objMailManipulator.m_objMail.TransportMessageHeader.Substring(val, f_objMailManipulator.m_objMail.TransportMessageHeader.Length - val);
+                    string result = f_objMailManipulator.m_objMail.TransportMessageHeader.Substring(index, f_objMailManipulator.m_objMail.TransportMessageHeader.Length - index);
 
-                    // If no CRLF follows the Date value, j is -1 and Substring throws. The catch
+                    // If no CRLF follows the Date value, idx is -1 and Substring throws. The catch
                     // below then leaves SentOn unchanged.
-                    int j = v.IndexOf("\r\n");
-                    string datetiemvalue = v.Substring(0, j);
+                    int idx = result.IndexOf("\r\n");
+                    string datetimevalue = result.Substring(0, idx);
 
-                    Senton = DateTime.Parse(datetiemvalue);
+                    Senton = DateTime.Parse(datetimevalue);
                     f_objMailManipulator.m_objMail.SentOn = Senton;
                 }
                 else if (f_objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.Today.ToShortDateString() || f_objMailManipulator.m_objMail.SentOn.ToShortDateString() == DateTime.MinValue.ToShortDateString())
@@ -222,8 +221,7 @@ namespace TORTEZA.MboxEngine
                 // Splits on commas only when an even number of quotes follows, so a quoted label
                 // such as "a,b" stays whole.
                 String split_pattern = ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
-                String All_folder = Foldersfromheader;
-                string[] FoldersInfo = Regex.Split(All_folder, split_pattern);
+                string[] FoldersInfo = Regex.Split(Foldersfromheader, split_pattern);
                 foreach (string folder in FoldersInfo)
                 {
                     string folder_corrected = RemoveUnwantedChar(folder);
@@ -258,28 +256,27 @@ namespace TORTEZA.MboxEngine
         /// </summary>
         public string GetFoldersfromMailHeader(string mimestr)
         {
-            string fromHeadertest = string.Empty;
+            string strGmailLabels = string.Empty;
             try
             {
-                string mimestrrr = mimestr + "\r\n";
-                using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(mimestrrr), false))
+                using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(mimestr + "\r\n"), false))
                 {
                     MimeKit.MimeMessage newmessage = MimeKit.MimeMessage.Load(stream);
                     foreach (var header in newmessage.Headers)
                     {
                         if (header.Field == "X-Gmail-Labels")
                         {
-                            fromHeadertest = header.Value;
+                            strGmailLabels = header.Value;
                             break;
                         }
                     }
                 }
-                return fromHeadertest;
+                return strGmailLabels;
             }
             catch (Exception ex)
             {
                 m_objHelperClass.m_objLogFile.Error(ex.Message + "\n" + ex.StackTrace);
-                return fromHeadertest;
+                return strGmailLabels;
 
             }
         }
@@ -297,8 +294,7 @@ namespace TORTEZA.MboxEngine
                 lastseen++;
                 try
                 {
-                    string takeoutfoldername = foldername;
-                    if (takeoutfoldername == "")
+                    if (foldername == "")
                     {
                         continue;
                     }
@@ -306,9 +302,9 @@ namespace TORTEZA.MboxEngine
                     // leading slash makes the first real part append to the path left from the
                     // previous label.
                     if (nestedfoldercount == 0)
-                        Folderconcate = takeoutfoldername;
+                        Folderconcate = foldername;
                     else
-                        Folderconcate = Folderconcate + "/" + takeoutfoldername;
+                        Folderconcate = Folderconcate + "/" + foldername;
 
 
 
@@ -320,11 +316,11 @@ namespace TORTEZA.MboxEngine
                             isChildClass = true;
                         else
                             isChildClass = false;
-                        RaisedFolderInfo.TryGetValue(takeoutfoldername, out m_strParentFolderID);
+                        RaisedFolderInfo.TryGetValue(foldername, out m_strParentFolderID);
                         int pos = folder.LastIndexOf("/") + 1;
                         string f_strAfterStripFolName = folder.Substring(pos, folder.Length - pos);
                         HasFolder = true;
-                        if (takeoutfoldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
+                        if (foldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
                         {
                             string findfolderid = RaisedFolderInfo[Folderconcate];
                             // A folder first raised as an intermediate part is stored with a null
@@ -365,7 +361,7 @@ namespace TORTEZA.MboxEngine
                                 }
                                 int pos = folder.LastIndexOf("/") + 1;
                                 string f_strAfterStripFolName = folder.Substring(pos, folder.Length - pos);
-                                if (takeoutfoldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
+                                if (foldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
                                 {
                                     IsFolderContainData = true;
                                 }
@@ -375,7 +371,7 @@ namespace TORTEZA.MboxEngine
                                 }
                                 // The ids are read after the event, so f_objFolder must by then
                                 // hold the folder created for this name.
-                                RaiseFolderFoundEvent(takeoutfoldername);
+                                RaiseFolderFoundEvent(foldername);
                                 m_strParentFolderID = f_objFolder.m_objFolderID.m_strFolderID;
                                 pos = folder.LastIndexOf("/") + 1;
                                 f_strAfterStripFolName = folder.Substring(pos, folder.Length - pos);
@@ -383,7 +379,7 @@ namespace TORTEZA.MboxEngine
                                 // and the next part still runs.
                                 RaisedFolderInfo.Add(Folderconcate, f_objFolder.m_objFolderID.m_strFolderID);
                                 HasFolder = true;
-                                if (takeoutfoldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
+                                if (foldername == f_strAfterStripFolName && lastseen == eachfoldernames.Length)
                                 {
                                     FolderMailsOffset.Add(f_objMboxMailInfo.m_lStartMailOffset.ToString() + "," + f_objMboxMailInfo.m_lSize.ToString());
                                     if (!MailMappedFolderDict.ContainsKey(f_objFolder.m_objFolderID.m_strFolderID))
@@ -399,8 +395,8 @@ namespace TORTEZA.MboxEngine
                             }
                             else
                             {
-                                List<string> FolderMailList = MailMappedFolderDict[takeoutfoldername];
-                                UpdateMailOffsettolist(FolderMailList, takeoutfoldername, f_objMboxMailInfo);
+                                List<string> FolderMailList = MailMappedFolderDict[foldername];
+                                UpdateMailOffsettolist(FolderMailList, foldername, f_objMboxMailInfo);
                             }
                         }
                         catch (Exception ex)
