@@ -24,7 +24,7 @@ namespace TORTEZA.MboxEngine
 			{
 				// Messages of 5 MB or more are streamed in 1 MB chunks, so the whole message never
 				// sits in one buffer. Smaller ones are read in a single call.
-				if (f_objMboxMailInfo.m_lSize >= 5242880L)
+				if (f_objMboxMailInfo.m_lSize >= 5242880)
 				{
 					byte[] data = null;
 					int iBytesPlanned = 1048576;
@@ -45,8 +45,8 @@ namespace TORTEZA.MboxEngine
 							if (p_objCFile.ReadData(out data, (ulong)lReadOffset, 1048576))
 							{
 								fileStream.Write(data, 0, 1048576);
-								lBytesWritten += 1048576L;
-								lReadOffset += 1048576L;
+								lBytesWritten += 1048576;
+								lReadOffset += 1048576;
 							}
 							iBytesPlanned += 1048576;
 						}
