@@ -38,7 +38,7 @@ namespace TORTEZA.MboxEngine
             MailManipulator objMailManipulator = new MailManipulator();
             objMailManipulator.eGetAttachment += new AttachmentFound1(m_objMailManipulator_eGetAttachment);
             string strtotalMime = null;
-            List<string> memorymap = new List<string>();
+            List<string> lstMailOffsets = new List<string>();
             byte[] eml = null;
             try
             {
@@ -187,12 +187,12 @@ namespace TORTEZA.MboxEngine
                                         // list is shared by every folder in this pass, and the
                                         // dictionary below holds that same list, so later entries
                                         // show up through it as well.
-                                        memorymap.Add(mailInfo.m_lStartMailOffset.ToString() + "," + mailInfo.m_lSize.ToString());
+                                        lstMailOffsets.Add(mailInfo.m_lStartMailOffset.ToString() + "," + mailInfo.m_lSize.ToString());
                                         // Only the first mail of a folder adds the key. Later
                                         // mails extend the shared list without adding to the
                                         // dictionary again.
                                         if (!MailMappedFolderDict.ContainsKey(objMailManipulator.m_objMail.m_objMailID.m_objFolderID.m_strFolderID))
-                                            MailMappedFolderDict.Add(objMailManipulator.m_objMail.m_objMailID.m_objFolderID.m_strFolderID, memorymap);
+                                            MailMappedFolderDict.Add(objMailManipulator.m_objMail.m_objMailID.m_objFolderID.m_strFolderID, lstMailOffsets);
                                         m_uiSuccessMailCnt++;
                                         // The folder count mirrors the success counter. That
                                         // counter is reset at the start of each pass, so it is a
